@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using CitizenFX.Core;
+using CitizenFX.Core.Native;
+using Utility = TelleRen_Utilities.Client.net.Functions;
+using Newtonsoft.Json;
+using TelleRen_Utilities.Client.net;
+
+
+namespace RenveVio.Client
+{
+    public partial class ClientMain : BaseScript
+    {
+        private Vector4 GetBoundingBox(string zonename)
+        { 
+            dynamic data = Exports["TelleRen-Hunting"].GetZoneBounds(zonename);
+            if (data.ToString() != "")
+            {
+                String[] str = data.ToString().Split(',');
+                // Expects four comma-separated floats from the export, e.g. "10,20,110,220" gives
+                // (10,20,110,220); float.Parse uses the current culture, so decimal separators
+                // must match it.
+                return new Vector4(float.Parse(str[0]), float.Parse(str[1]), float.Parse(str[2]), float.Parse(str[3]));
+            }
+            // An empty export result yields all zeros, which callers cannot tell apart from a real
+            // box at the origin.
+            return Vector4.Zero;
+        }
+
+        private Vector3 GetRandomPointInBoundingBox(float minX, float minY, float maxX, float maxY)
+        {
+            float x = (float)(minX + rnd.NextDouble() * (maxX - minX));
+            float y = (float)(minY + rnd.NextDouble() * (maxY - minY));
+            // Z is fixed high so the point starts above terrain before the ground height is looked
+            // up.
+            Vector3 output = new Vector3(x, y, 1000.0f);
+            return output;
+        }
+
+        /// <summary>
+        /// Retries until the native reports a non-zero height; gives up after the sixth zero
+        /// reading and returns 0.
+        /// </summary>
+        private float GetGroundZ(Vector3 coords)
+        {
+            int Int;
+            float Float;
+            Int = 0;
+            Float = 0.0f;
+            do
+            {
+                Int++;
+                // Collision around the point may not be streamed yet, so it is requested before
+                // each probe.
+                API.RequestAdditionalCollisionAtCoord(coords.X,  coords.Y,  coords.Z);
+               API.GetGroundZFor_3dCoord(coords.X, coords.Y, (coords.Z + 500.0f), ref Float, false);
+                if (Float == 0.0f)
+                {
+                    if (Int > 5)
+                    {
+                        break;
+                    }
+                }
+                else
+                {
+                    break;
+                }
+
+            }
+            while (true);
+            return Float;
+        }
+        
+        private void LoadZones()
+        {
+            try
+            {
+                string jsondata = "";
+                string load = API.LoadResourceFile("TelleRen-Hunting", "zones.json");
+                if (load != null)
+                {
+                    if (load != "")
+                    {
+                        using (System.IO.StringReader sr = new System.IO.StringReader(load))
+                        {
+                            jsondata = sr.ReadToEnd();
+                        }
+                    }
+                }
+                // An absent or empty file leaves jsondata empty, which deserializes to null, so
+                // the count below throws and the catch runs.
+                var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Zone>>(jsondata);
+                zones = parsed;
+                Debug.WriteLine($"Zones loaded: {zones.Count}");
+            }
+            catch (Exception ex)
+            {
+                if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine(ex.Message + ex.StackTrace);
+            }
+        }
+
+        public static float GetDistanceToBoundingBox(Vector3 externalPoint, float minX, float minY, float maxX, float maxY)
+        {
+            // Clamping the point into the box gives its nearest box point; a point inside measures
+            // 0.
+            float closestX = Math.Max(minX, Math.Min(externalPoint.X, maxX));
+            float closestY = Math.Max(minY, Math.Min(externalPoint.Y, maxY));
+            float deltaX = externalPoint.X - closestX;
+            float deltaY = externalPoint.Y - closestY;
+            return (float)Math.Sqrt(deltaX * deltaX + deltaY * deltaY);
+        }
+    }
+}
