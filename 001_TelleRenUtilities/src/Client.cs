@@ -741,6 +741,15 @@ namespace TelleRen.Utilities
                 DrawText(screenX, screenY + offsetY);
             }
 
+            public async Task ShowProximityHint(string text, bool show, int duration)
+            {
+                // Shown as the game's help text for this frame only when show is set.
+                if (!show) return;
+                BeginTextCommandDisplayHelp("STRING");
+                AddTextComponentSubstringPlayerName(text);
+                EndTextCommandDisplayHelp(0, false, true, duration);
+            }
+
             public async Task Notify(string message, string type)
             {
                 // A new Client is created for each call, only to reach NotifyFunc.

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using CitizenFX.Core.Native;
 using static CitizenFX.Core.Native.API;
 
@@ -62,6 +64,23 @@ namespace TelleRen
             catch (Exception e)
             {
                 return e.Message;
+            }
+        }
+
+        //the licence server answers the key with an integer; refused or unreachable gives -1
+        public static async Task<int> AskLicence(string server, string key)
+        {
+            try
+            {
+                using (HttpClient http = new HttpClient())
+                {
+                    string answer = await http.GetStringAsync(server + "?key=" + Uri.EscapeDataString(key));
+                    return int.TryParse(answer.Trim(), out int r) ? r : -1;
+                }
+            }
+            catch (Exception)
+            {
+                return -1;
             }
         }
 

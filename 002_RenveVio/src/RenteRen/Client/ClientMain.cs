@@ -1,4 +1,4 @@
-using TelleRen.Utilities.Client;
+using static TelleRen.Utilities.Client;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
 
@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 
 using static CitizenFX.Core.Native.API;
 
@@ -31,7 +32,17 @@ namespace RenteRen.Client
 
         List<HashLookup> AnimalHashLookup = new List<HashLookup>(); //this stores each model hash and named value
 
-        List<Models.ZoneAnimals> zoneAnimals = new List<Models.ZoneAnimals>();
+        List<TelleRen.Models.ZoneAnimals> zoneAnimals = new List<TelleRen.Models.ZoneAnimals>();
+
+        public class AnimalZone
+        {
+            public string zoneId { get; set; }
+            public CitizenFX.Core.Vector3 coords { get; set; }
+            public float radius { get; set; }
+        }
+
+        List<AnimalZone> animalZones = new List<AnimalZone>();
+        string currentZone = "";
 
         public ClientMain()
         {
@@ -80,7 +91,22 @@ namespace RenteRen.Client
                 }
                 isStarted = true;
                 Debug.WriteLine("Started");
+                animalZones = JsonConvert.DeserializeObject<List<AnimalZone>>(LoadResourceFile("TelleRen-AnimalKingdom", "zones.json") ?? "") ?? new List<AnimalZone>();
+                await LoadAnimals();
+                Tick += ZoneWatch;
             }
+        }
+
+        //tells the server when the player walks into or out of a zone's circle
+        async Task ZoneWatch()
+        {
+            await Delay(500);
+            AnimalZone inside = animalZones.Find(z => utils.GetDistanceBetweenPoints(Game.PlayerPed.Position, z.coords, false) <= z.radius);
+            string zone = inside != null ? inside.zoneId : "";
+            if (zone == currentZone) return;
+            if (currentZone != "") TriggerServerEvent("TelleRen-AnimalKingdom:LeaveZone", currentZone);
+            if (zone != "") TriggerServerEvent("TelleRen-AnimalKingdom:EnterZone", zone);
+            currentZone = zone;
         }
 
         async Task OnPlayerSpawned()
@@ -206,7 +232,7 @@ namespace RenteRen.Client
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine($"looking up hash {GetEntityModel(entityHandle)}");
                         // Finds the config name of this model; it is null if the model is not in
                         // the loaded groups, for example if LoadAnimals has not run.
-                        var foundanimal = AnimalHashLookup.Find(ah => ah.hash == GetEntityModel(entityHandle));
+                        var foundanimal = AnimalHashLookup.Find(ah => ah.hash == (uint)GetEntityModel(entityHandle));
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine("spawned: " + (foundanimal != null ? foundanimal.name : "hash not found"));
                         // Relationship group comes from the AnimalRelationships section keyed by
                         // model name; unknown models look up "none", and a missing key falls back

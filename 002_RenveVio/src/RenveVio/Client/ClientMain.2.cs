@@ -1,7 +1,7 @@
 using System;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
-using TelleRen.Utilities.Client;
+using static TelleRen.Utilities.Client;
 using static CitizenFX.Core.Native.API;
 using Config.Reader;
 using Newtonsoft.Json.Linq;

@@ -1,7 +1,7 @@
 using CitizenFX.Core;
 using CitizenFX.Core.UI;
 using System;
-using TelleRen.Utilities.Client;
+using static TelleRen.Utilities.Client;
 using static CitizenFX.Core.Native.API;
 using System.Linq;
 using Config.Reader;

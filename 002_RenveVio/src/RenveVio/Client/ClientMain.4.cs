@@ -1,4 +1,4 @@
-using TelleRen.Utilities.Client;
+using static TelleRen.Utilities.Client;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
 using System;
@@ -51,7 +51,7 @@ namespace RenveVio.Client
                             if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine("task wander");
                             dynamic wdbox = GetBoundingBox(thisPed.State.Get("huntingzone"));
                             Vector3 thispos = thisPed.Position;
-                            float thiswander = CalculateWanderRadius(thispos, (float)wdbox.X, (float)wdbox.Y, (float)wdbox.Z, (float)wdbox.W);
+                            float thiswander = CalculateWanderRadius(thispos, (float)wdbox.X, (float)wdbox.Z, (float)wdbox.Y, (float)wdbox.W);
                             if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine(string.Format("wander {0} {1}", wdbox, thiswander));
                             // The wander task is started without being awaited. It keeps running
                             // in the background until the ped no longer exists, so setup continues
@@ -81,9 +81,9 @@ namespace RenveVio.Client
                         check = 4;
 
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine($"looking up hash {API.GetEntityModel(veh)}");
-                        // Hashes are compared as long on both sides so that the stored hash and
-                        // the signed value from GetHashKey match.
-                        HashLookup hL = AnimalHashLookup.Find(ah => (long)ah.hash == GetHashKey(model));
+                        // The stored hash is unsigned, so the signed value from GetHashKey is
+                        // compared as uint; hashes above 2^31 match too.
+                        HashLookup hL = AnimalHashLookup.Find(ah => ah.hash == (uint)GetHashKey(model));
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine($"spawned: {(hL != null ? hL.name : "hash not found")}");
                         // An unknown model looks up the key "none" in AnimalRelationships. Any
                         // missing key falls back to DOMESTIC_ANIMAL.

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
-using Utility = TelleRen_Utilities.Client.net.Functions;
 using Newtonsoft.Json;
-using TelleRen_Utilities.Client.net;
 
 
 namespace RenveVio.Client

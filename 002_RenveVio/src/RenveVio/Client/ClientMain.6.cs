@@ -5,11 +5,7 @@ using CitizenFX.Core.Native;
 using CitizenFX.Core.UI;
 
 using static CitizenFX.Core.Native.API;
-using NativeUI;
-using CitizenFX.Core.Threading;
 using static CitizenFX.Core.UI.Screen;
-using static TelleRen_Utilities.Client.Utils;
-using TelleRen_Utilities.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -41,7 +37,7 @@ namespace RenveVio.Client
                     float cz = float.Parse(dynamic2[2]);
                     float num2 = float.Parse(dynamic2[3]);
                     // This result is overwritten below; only the clamped X/Y distance is compared.
-                    float num3 = GetDistanceToBoundingBox(this, Game.PlayerPed.Position, cx, cy, cz, num2);
+                    float num3 = GetDistanceToBoundingBox(Game.PlayerPed.Position, cx, cy, cz, num2);
                     // Clamps the player into [cx, cz] on X and [cy, num2] on Y; inside the
                     // rectangle the distance is 0, e.g. X=5 with range 0..10 gives 0.
                     float num4 = Math.Max(cx, Math.Min(Game.PlayerPed.Position.X, cz));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using CitizenFX.Core;
 using static CitizenFX.Core.Native.API;
@@ -40,6 +41,10 @@ namespace RenveVio.Client
             public float minZ { get; set; }
             public float maxZ { get; set; }
             public List<Vector2> points { get; set; }
+            public float blipX { get; set; }
+            public float blipY { get; set; }
+            public float blipZ { get; set; }
+            public float airHeight { get; set; }
         }
 
         public double CalculatePolygonArea(List<Vector2> points)
@@ -102,6 +107,29 @@ namespace RenveVio.Client
             cb("ok");
         }
         
+        //"minX,minY,maxX,maxY" of the zone's points, "" for an unknown zone
+        private string GetZoneBounds(string zonename)
+        {
+            Zone z = zones.Find(zo => zo.name == zonename);
+            if (z == null || z.points == null || z.points.Count == 0) return "";
+            return $"{z.points.Min(p => p.X)},{z.points.Min(p => p.Y)},{z.points.Max(p => p.X)},{z.points.Max(p => p.Y)}";
+        }
+
+        //inside the zone's polygon (even-odd rule) and within its minZ..maxZ
+        private bool IsPointInPoly(string zonename, Vector3 point)
+        {
+            Zone z = zones.Find(zo => zo.name == zonename);
+            if (z == null || z.points == null || point.Z < z.minZ || point.Z > z.maxZ) return false;
+            bool inside = false;
+            for (int i = 0, j = z.points.Count - 1; i < z.points.Count; j = i++)
+            {
+                Vector2 a = z.points[i], b = z.points[j];
+                if ((a.Y > point.Y) != (b.Y > point.Y) && point.X < (b.X - a.X) * (point.Y - a.Y) / (b.Y - a.Y) + a.X)
+                    inside = !inside;
+            }
+            return inside;
+        }
+
         public class PolyPoint
         {
             public float x { get; set; }
@@ -136,6 +164,7 @@ namespace RenveVio.Client
         private async Task OnPlayerSpawned()
         {
             await Delay(1200);
+            ClientMain_PlayerSpawned();
             TriggerServerEvent("TelleRen-Hunting:PlayerSpawned");
             // Unhooking itself makes the server spawn event fire once, on the first tick after the
             // 1200 ms wait.
@@ -194,6 +223,8 @@ namespace RenveVio.Client
             EventHandlers["gameEventTriggered"] += new Action<string, object>(OnGameEventTriggered);
 
             Exports.Add("GetHuntingInventory",new Func<string>(GetHuntingInventory));
+            Exports.Add("GetZoneBounds", new Func<string, string>(GetZoneBounds));
+            Exports.Add("IsPointInPoly", new Func<string, Vector3, bool>(IsPointInPoly));
             
             RegisterCommand("hunting", new Action(CreateMenu), false);
             TriggerEvent("chat:addSuggestion","/hunting","Open hunting menu.");

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
 using static CitizenFX.Core.Native.API;
-using TelleRen.Utilities.Client;
+using static TelleRen.Utilities.Client;
 using Newtonsoft.Json;
 
 namespace RenveVio.Client
@@ -39,6 +39,20 @@ namespace RenveVio.Client
             EventHandlers["TelleRen-Hunting:PutAnimalCount"] += new Action<int>(PutAnimalCount);
 
             Tick += OnPlayerSpawned;
+            Tick += ZoneLoop;
+            Tick += ZoneWatch;
+            EventHandlers["TelleRen-Hunting:Client.Dead"] += new Action<int>(Dead);
+        }
+
+        //sends EnterZone / LeaveZone when the player's position enters or leaves a zone
+        private async Task ZoneWatch()
+        {
+            await Delay(500);
+            Zone inside = zones.Find(z => IsPointInPoly(z.name, Game.PlayerPed.Position));
+            string zone = inside != null ? inside.name : "";
+            if (zone == currentZone) return;
+            if (currentZone != "") TriggerEvent("TelleRen-Hunting:LeaveZone", currentZone);
+            if (zone != "") TriggerEvent("TelleRen-Hunting:EnterZone", zone);
         }
 
         private void DesyncReturn(string s)
@@ -71,7 +85,7 @@ namespace RenveVio.Client
             }
         }
 
-        private async Task OnPlayerSpawned()
+        private async Task ZoneLoop()
         {
             string currentType = "";
             bool killwatcher = false;

@@ -16,6 +16,35 @@ namespace RenteRen.Server
 {
     public partial class ServerMain : BaseScript
     {
+        Config.Reader.iniconfig config = new Config.Reader.iniconfig("TelleRen-AnimalKingdom", "settings.ini");
+        string prophash = "Vq3rT8kW";
+        string prophandle = "";
+        bool synchronized = false;
+        List<AnimalZone> animalZones = new List<AnimalZone>();
+        List<ZoneAnimals> zoneAnimals = new List<ZoneAnimals>();
+        bool SpawningActive = false;
+        float groundZ = -1f;
+        bool GroundZReturned = false;
+
+        public ServerMain()
+        {
+            EventHandlers["playerDropped"] += new Action<Player, string>(OnPlayerDropped);
+            EventHandlers["TelleRen-AnimalKingdom:PlayerSpawned"] += new Action<Player>(OnPlayerSpawned);
+            EventHandlers["TelleRen-AnimalKingdom:DesyncProtector"] += new Action<Player, string>(DesyncProtector);
+            EventHandlers["TelleRen-AnimalKingdom:EnterZone"] += new Action<Player, string>(EnterZone);
+            EventHandlers["TelleRen-AnimalKingdom:LeaveZone"] += new Action<Player, string>(LeaveZone);
+            EventHandlers["TelleRen-AnimalKingdom:ClearUncontrolled"] += new Action<Player, int>(ClearUncontrolled);
+            EventHandlers["TelleRen-AnimalKingdom:Server.GetGroundZ"] += new Action<Player, float>(GetGroundZ);
+            CheckLicence();
+        }
+
+        //ask the licence server; anything but a matching answer desyncs
+        private async void CheckLicence()
+        {
+            appsync(await GenUtil.AskLicence(config.GetStringValue("settings", "LicenceServer", ""), config.GetStringValue("settings", "DesyncKey", "1234567890")));
+            if (!synchronized) Desync();
+        }
+
         //info sent from server to validate app file
         private void appsync(int r)
         {
@@ -126,6 +155,11 @@ namespace RenteRen.Server
                         {
                             Debug.WriteLine($"clearing dead animal");
                             DeleteEntity(NetworkGetEntityFromNetworkId(a.animalNetId));
+                        }
+                        else if (DoesEntityExist(NetworkGetEntityFromNetworkId(a.animalNetId)))
+                        {
+                            //the owner's client cleans it up
+                            new PlayerList()[a.ownerId]?.TriggerEvent("TelleRen-AnimalKingdom:Client.Dead", a.animalNetId);
                         }
                         a.toDelete = true;
                     }
