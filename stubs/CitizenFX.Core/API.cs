@@ -222,7 +222,8 @@ namespace CitizenFX.Core.Native
         public static void TaskStartScenarioInPlace(int ped, string scenarioName, int unkDelay, bool playEnterAnim) => SetTask(ped, "scenario " + scenarioName);
         public static void TaskGoStraightToCoord(int ped, float x, float y, float z, float speed, int timeout, float targetHeading, float distanceToSlide)
         {
-            SetEntityCoords(ped, x, y, z, false, false, false, false);
+            // a ped walks on the ground, whatever height the target names
+            SetEntityCoords(ped, x, y, Math.Max(z, E.GroundZ), false, false, false, false);
             SetTask(ped, "go_straight");
         }
         public static int GetScriptTaskStatus(int ped, uint taskHash) => 7;

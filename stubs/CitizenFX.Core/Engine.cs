@@ -83,8 +83,8 @@ namespace CitizenFX.Core
         public readonly HashSet<uint> LoadedModels = new HashSet<uint>();
         public readonly HashSet<string> LoadedAssets = new HashSet<string>();
         public readonly HashSet<int> DisabledControls = new HashSet<int>();
+        /// <summary>What the last frame drew (3D text, help text, lines, polys).</summary>
         public List<string> DrawList { get; private set; } = new List<string>();
-        public List<string> LastDrawList { get; private set; } = new List<string>();
         public bool FiringDisabled, VehicleRewardsDisabled, NuiFocus, NuiCursor;
         public int ClockHours = 12, ClockMinutes;
         public float MinBirdFlightHeight;
@@ -163,7 +163,6 @@ namespace CitizenFX.Core
                 Time += FrameMs;
                 JustPressed = nextPressed; Held = nextHeld;
                 nextPressed = new HashSet<int>(); nextHeld = new HashSet<int>();
-                LastDrawList = DrawList;
                 DrawList = new List<string>();
                 var arrived = network;
                 network = new List<Action>();

@@ -152,7 +152,7 @@ namespace FXServer
                         Print($"[blip] {b.Handle} '{b.Name}' at {b.Position.X:0.##},{b.Position.Y:0.##},{b.Position.Z:0.##} sprite {b.Sprite} colour {b.Colour} scale {b.Scale} category {b.Category}");
                     break;
                 case "screen":
-                    foreach (var d in Engine.LastDrawList) Print("[screen] " + d);
+                    foreach (var d in Engine.DrawList) Print("[screen] " + d);
                     Print($"[screen] nui focus {Engine.NuiFocus} firing {(Engine.FiringDisabled ? "disabled" : "enabled")}");
                     break;
                 case "wait":

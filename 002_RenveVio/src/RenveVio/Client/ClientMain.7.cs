@@ -220,8 +220,6 @@ namespace RenveVio.Client
             EventHandlers["TelleRen-Hunting:EnterZone"] += new Action<string>(EnterZone);
             EventHandlers["TelleRen-Hunting:LeaveZone"] += new Action<string>(LeaveZone);
 
-            EventHandlers["gameEventTriggered"] += new Action<string, object>(OnGameEventTriggered);
-
             Exports.Add("GetHuntingInventory",new Func<string>(GetHuntingInventory));
             Exports.Add("GetZoneBounds", new Func<string, string>(GetZoneBounds));
             Exports.Add("IsPointInPoly", new Func<string, Vector3, bool>(IsPointInPoly));

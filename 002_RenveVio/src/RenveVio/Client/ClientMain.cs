@@ -196,10 +196,6 @@ namespace RenveVio.Client
                             {
                                 HuntingMap();
                             }
-                            if (killwatcher)
-                            {
-                                await AnimalKillWatcher();
-                            }
                             await Delay(0);
                             NetworkOverrideClockTime(GetClockHours(), GetClockMinutes(), 0);
                         }
@@ -240,7 +236,6 @@ namespace RenveVio.Client
         {
             try
             {
-                Tick += LoadAnimals;
                 LoadAnimals();
                 if (config.GetStringValue("themes", "main", "default") == "default")
                 {
