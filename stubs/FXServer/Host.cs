@@ -34,7 +34,6 @@ namespace FXServer
                     var manifest = Path.Combine(dir, "fxmanifest.lua");
                     if (File.Exists(manifest)) Start(Path.GetFileName(dir), dir, File.ReadAllText(manifest));
                 }
-                Engine.Drain();
             }
         }
 
