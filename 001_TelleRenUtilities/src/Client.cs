@@ -118,7 +118,7 @@ namespace TelleRen.Utilities
             public async Task<int> ClonePed(int PedToCloneId, Vector3 Position)
             {
                 // Create a new ped and clone the target ped's appearance onto it.
-                var newPed = CreatePed(6, (uint)GetEntityModel(PedToCloneId), 0, 0, 0, 0, true, false);
+                var newPed = CreatePed(6, (uint)GetEntityModel(PedToCloneId), Position.X, Position.Y, Position.Z, 0, true, false);
                 ClonePedToTarget(PedToCloneId, newPed);
                 return newPed;
             }
@@ -200,9 +200,7 @@ namespace TelleRen.Utilities
             }
             public uint GetVehicleModel(int vehicle)
             {
-                // This hashes the decimal text of the model hash, not a model name. The result is
-                // not the same value that GetEntityModel returns.
-                return (uint)GetHashKey(GetEntityModel(vehicle).ToString());
+                return (uint)GetEntityModel(vehicle);
             }
 
             public async Task<bool> WaitForScriptTask(Player player, uint task, int timeout)
@@ -238,7 +236,7 @@ namespace TelleRen.Utilities
                 {
                     if (mycents.Length == 1)
                     {
-                        mycents = "0" + cents[1];
+                        mycents = cents[1] + "0";
                     }
                 }
                 else
@@ -549,10 +547,10 @@ namespace TelleRen.Utilities
             public int GetEntityInFrontOfYou(float Distance)
             {
                 var front = GetOffsetFromEntityInWorldCoords(Game.PlayerPed.Handle, 0.0f, Distance, 0.0f);
-                // The flag value 1 and the owner handle are passed straight to the native, so the
-                // player ped itself is excluded from the hit. The result is -1 only while the
-                // native leaves the ref untouched.
-                var frontRay = CastRayPointToPoint(Game.PlayerPed.Position.X, Game.PlayerPed.Position.Y, Game.PlayerPed.Position.Z, front.X, front.Y, front.Z, 1, Game.PlayerPed.Handle, 4);
+                // Flags -1 let the ray hit vehicles, peds and objects as well as the map (1 alone is
+                // the map only), and the owner handle excludes the player ped itself. The result is
+                // -1 only while the native leaves the ref untouched.
+                var frontRay = CastRayPointToPoint(Game.PlayerPed.Position.X, Game.PlayerPed.Position.Y, Game.PlayerPed.Position.Z, front.X, front.Y, front.Z, -1, Game.PlayerPed.Handle, 4);
                 bool hit = false;
                 Vector3 endCoords = Vector3.Zero;
                 Vector3 surfaceNormal = Vector3.Zero;

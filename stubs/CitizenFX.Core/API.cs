@@ -290,9 +290,11 @@ namespace CitizenFX.Core.Native
                 int bit = e.Kind == 1 ? 12 : e.Kind == 2 ? 2 : 16;
                 if ((flags & bit) == 0 || e.Handle == ignore) continue;
                 float r = e.Kind == 2 ? 2.5f : e.Kind == 1 ? 1f : 0.35f;
+                // a ray that starts inside a collider doesn't see it (collision is one-sided)
                 var oc = a - e.Position; float b = Vector3.Dot(oc, dir), c = Vector3.Dot(oc, oc) - r * r, disc = b * b - c;
-                if (disc < 0) continue;
-                float t = -b - (float)Math.Sqrt(disc); if (t < 0) t = 0;
+                if (disc < 0 || c < 0) continue;
+                float t = -b - (float)Math.Sqrt(disc);
+                if (t < 0) continue;
                 if (t < best) { best = t; hitEntity = e.Handle; }
             }
             bool hit = best <= len;

@@ -115,6 +115,10 @@ namespace CitizenFX.Core
             ResourcesFolder = resourcesFolder;
             Print = print;
             Current = this;
+            // vehicle classes by model: 0 compacts, 1 sedans, 7 super, 8 motorcycles, 12 vans,
+            // 13 cycles, 14 boats, 15 helicopters, 16 planes, 18 emergency, 20 commercial
+            foreach (var (model, c) in new[] { ("blista", 0), ("sultan", 1), ("adder", 7), ("sanchez", 8), ("burrito", 12), ("bmx", 13), ("dinghy", 14), ("buzzard", 15), ("dodo", 16), ("police", 18), ("mule", 20) })
+                VehicleClasses[unchecked((uint)Hash(model))] = c;
             int ped = CreateEntity(1, unchecked((uint)Hash("mp_m_freemode_01")), new Vector3(0, 0, GroundZ), 0f, 4);
             Entities[ped].IsPlayer = true;
             Players.Add(new PlayerData { Id = 0, ServerId = 1, Ped = ped, Name = "Player" });
@@ -335,7 +339,11 @@ namespace CitizenFX.Core
         public int CreateEntity(int kind, uint model, Vector3 pos, float heading, int pedType = 0)
         {
             var e = new EntityData { Handle = nextHandle++, NetId = nextNetId++, Kind = kind, Model = model, Position = pos, Heading = heading, PedType = pedType };
-            if (kind == 2) e.VehicleClass = VehicleClasses.TryGetValue(model, out var c) ? c : 0;
+            if (kind == 2)
+            {
+                e.VehicleClass = VehicleClasses.TryGetValue(model, out var c) ? c : 0;
+                e.Doors = c is 8 or 13 ? 0 : c is 14 or 15 or 16 ? 2 : 4;
+            }
             Entities[e.Handle] = e;
             return e.Handle;
         }
