@@ -29,6 +29,18 @@ namespace TelleRen.Tests
             return host;
         }
 
+        /// <summary>Kills one of the zone's animals, then walks out of the zone and back in.</summary>
+        static EntityData KillOneAndWalkBackIn(Host host, int wait)
+        {
+            var dead = Animals(host)[0];
+            dead.Health = 0;
+            host.Input("goto 0 0 30");
+            host.Run(1000);
+            host.Input("goto -590 5510 30");
+            host.Run(wait);
+            return dead;
+        }
+
         [Fact]
         public void RefusedLicenceDesyncsTheClientAndStopsTheResource()
         {
@@ -90,23 +102,13 @@ namespace TelleRen.Tests
         public void DeadAnimalsAreDeletedOrHandedToTheOwnersClient()
         {
             using var host = InPaleto();
-            var dead = Animals(host)[0];
-            dead.Health = 0;
-            host.Input("goto 0 0 30");
-            host.Run(1000);
-            host.Input("goto -590 5510 30");
-            host.Run(4000);
+            var dead = KillOneAndWalkBackIn(host, 4000);
             Assert.False(host.Engine.Entities.ContainsKey(dead.Handle));
             Assert.True(host.Printed("clearing dead animal"));
             Assert.Equal(4, Animals(host).Count);
 
             Setting(Server(host), "[settings]cleanupdead", "false");
-            dead = Animals(host)[0];
-            dead.Health = 0;
-            host.Input("goto 0 0 30");
-            host.Run(1000);
-            host.Input("goto -590 5510 30");
-            host.Run(2000);
+            dead = KillOneAndWalkBackIn(host, 2000);
             Assert.True(dead.NoLongerNeeded);
             Assert.False(dead.Mission);
             Assert.DoesNotContain(Tracked(host).Cast<object>(), z => (int)Hosts.Field(z, "<animalNetId>k__BackingField") == dead.NetId);
@@ -118,12 +120,7 @@ namespace TelleRen.Tests
             using var host = InPaleto();
             Setting(Server(host), "[settings]cleanupdead", "false");
             Setting(Client(host), "[settings]forcedelete", "true");
-            var dead = Animals(host)[0];
-            dead.Health = 0;
-            host.Input("goto 0 0 30");
-            host.Run(1000);
-            host.Input("goto -590 5510 30");
-            host.Run(2000);
+            var dead = KillOneAndWalkBackIn(host, 2000);
             Assert.True(host.Engine.Entities.ContainsKey(dead.Handle));
             host.Run(20000);
             Assert.False(host.Engine.Entities.ContainsKey(dead.Handle));

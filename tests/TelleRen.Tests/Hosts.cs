@@ -50,6 +50,7 @@ namespace TelleRen.Tests
         }
 
         public static bool Printed(this Host host, string text) { lock (host.Output) return host.Output.Any(l => l.Contains(text)); }
+        public static string Last(this Host host, string text) { lock (host.Output) return host.Output.LastOrDefault(l => l.Contains(text)); }
         public static int Count(this Host host, string text) { lock (host.Output) return host.Output.Count(l => l.Contains(text)); }
 
         /// <summary>Runs frames until the text is printed (real time bounded: the licence answer comes over HTTP).</summary>

@@ -17,7 +17,6 @@ namespace TelleRen.Tests
         static BaseScript Server(Host h) => h.Script(Res, "RenveVio.Server.ServerMain");
         static List<EntityData> Game(Host h) => h.Engine.Entities.Values.Where(e => e.PedType == 28).ToList();
         static IList Kills(Host h) => (IList)Hosts.Field(Client(h), "killedAnimals");
-        static string Last(Host h, string text) { lock (h.Output) return h.Output.LastOrDefault(l => l.Contains(text)); }
 
         static Host Started()
         {
@@ -175,17 +174,17 @@ namespace TelleRen.Tests
         {
             using var host = Started();
             host.Input("/huntingmap");
-            var map = JObject.Parse(Last(host, "\"action\":\"ShowMap\"").Split("] ", 2)[1]);
+            var map = JObject.Parse(host.Last("\"action\":\"ShowMap\"").Split("] ", 2)[1]);
             Assert.Equal(new[] { "Zancudo", "Raton", "Alamo" }, JArray.Parse((string)map["data"]).Select(z => (string)z["name"]));
             host.Run(600);
             Assert.True(host.Engine.NuiFocus);
 
             host.Input("goto 0 0 30");
             host.Input("/huntingkillmenu");
-            Assert.Contains("\"loop\":false", Last(host, "HuntingKillMenu"));
+            Assert.Contains("\"loop\":false", host.Last("HuntingKillMenu"));
             host.Input("goto -1452 4655 30");
             host.Input("/huntingkillmenu");
-            Assert.Contains("\"loop\":true", Last(host, "HuntingKillMenu"));
+            Assert.Contains("\"loop\":true", host.Last("HuntingKillMenu"));
         }
 
         [Fact]
@@ -219,7 +218,7 @@ namespace TelleRen.Tests
             Assert.Equal("Unknown", Hosts.Field(kill, "<model>k__BackingField"));
             Assert.Equal("Undisclosed Meat", Hosts.Field(kill, "<displayname>k__BackingField"));
             host.Input("export TelleRen-Hunting GetHuntingInventory");
-            var inventory = JArray.Parse(JToken.Parse(Last(host, "[export TelleRen-Hunting.GetHuntingInventory]").Split("] ", 2)[1]).ToString());
+            var inventory = JArray.Parse(JToken.Parse(host.Last("[export TelleRen-Hunting.GetHuntingInventory]").Split("] ", 2)[1]).ToString());
             Assert.Equal("Undisclosed Meat", (string)inventory[0]["name"]);
             Assert.EndsWith("lbs", (string)inventory[0]["description"]);
         }

@@ -14,7 +14,6 @@ namespace TelleRen.Tests
             return host;
         }
 
-        static string Last(Host host, string text) { lock (host.Output) return host.Output.LastOrDefault(l => l.Contains(text)); }
 
         [Fact]
         public void OpensFromItsCommandKeyAndEventsWithMenuJsonItems()
@@ -22,13 +21,13 @@ namespace TelleRen.Tests
             using var host = Started();
             Assert.True(host.Printed("{\"action\":\"SetKey\",\"items\":null,\"menuname\":\"F1\""));
             host.Input("/TelleRen-Hunting:OpenMenu");
-            var render = Last(host, "\"action\":\"RenderMenu\"");
+            var render = host.Last("\"action\":\"RenderMenu\"");
             Assert.Contains("Start hunting", render);
             Assert.Contains("\\\"id\\\":\\\"more\\\"", render);
             Assert.Contains("\"menuname\":\"Hunting\"", render);
             Assert.Contains("\"visible\":true,\"back\":false", render);
             Assert.True(host.Engine.NuiFocus);
-            foreach (var open in new[] { "key F1", "event TelleRen-Hunting:OpenMenuEvent []", "event TelleRen-Hunting:OpenMenuCommand []" })
+            foreach (var open in new[] { "/hunting", "key F1", "event TelleRen-Hunting:OpenMenuEvent []", "event TelleRen-Hunting:OpenMenuCommand []" })
             {
                 host.Output.Clear();
                 host.Input(open);
@@ -58,7 +57,7 @@ namespace TelleRen.Tests
             using var host = Started();
             host.Input("event TelleRen-Hunting:LoadMenu [\"[{\\\"id\\\":\\\"c\\\",\\\"actionType\\\":\\\"client\\\",\\\"action\\\":\\\"TelleRen-Hunting:OpenMenuEvent\\\"},{\\\"id\\\":\\\"s\\\",\\\"actionType\\\":\\\"server\\\",\\\"action\\\":\\\"TelleRen-Hunting:GetPaid\\\",\\\"close\\\":true}]\"]");
             host.Input("nui TelleRen-Hunting ItemClick {\"itemId\":\"c\"}");
-            Assert.Contains("\\\"id\\\":\\\"c\\\"", Last(host, "RenderMenu"));
+            Assert.Contains("\\\"id\\\":\\\"c\\\"", host.Last("RenderMenu"));
             host.Input("nui TelleRen-Hunting ItemClick {\"itemId\":\"s\"}");
             host.Run(50);
             Assert.True(host.Printed("[framework] player 0 paid 0.00"));
@@ -71,12 +70,12 @@ namespace TelleRen.Tests
             using var host = Started();
             host.Input("/TelleRen-Hunting:OpenMenu");
             host.Input("nui TelleRen-Hunting ItemClick {\"itemId\":\"more\"}");
-            var sub = Last(host, "RenderMenu");
+            var sub = host.Last("RenderMenu");
             Assert.Contains("\"subname\":\"More\",\"visible\":true,\"back\":true", sub);
             Assert.Contains("My kills", sub);
             Assert.DoesNotContain("Start hunting", sub);
             host.Input("nui TelleRen-Hunting Back {}");
-            var root = Last(host, "RenderMenu");
+            var root = host.Last("RenderMenu");
             Assert.Contains("Start hunting", root);
             Assert.Contains("\"back\":false", root);
         }
@@ -87,7 +86,7 @@ namespace TelleRen.Tests
             using var host = Started();
             host.Input("/TelleRen-Hunting:OpenMenu");
             host.Input("nui TelleRen-Hunting MenuClosed {}");
-            Assert.Contains("\"visible\":false", Last(host, "\"action\":\"Visible\""));
+            Assert.Contains("\"visible\":false", host.Last("\"action\":\"Visible\""));
             Assert.True(host.Printed("[nui reply TelleRen-Hunting/MenuClosed] \"ok\""));
             Assert.False(host.Engine.NuiFocus);
         }
@@ -98,13 +97,13 @@ namespace TelleRen.Tests
             using var host = Started();
             host.Input("event TelleRen-Hunting:LoadMenu [\"[{\\\"id\\\":\\\"x\\\",\\\"description\\\":\\\"Only\\\"}]\"]");
             host.Input("event TelleRen-Hunting:OpenMenuCommand []");
-            var render = Last(host, "RenderMenu");
+            var render = host.Last("RenderMenu");
             Assert.Contains("Only", render);
             Assert.DoesNotContain("Start hunting", render);
             host.Input("event TelleRen-Hunting:OpenCustomMenuEvent [\"[{\\\"id\\\":\\\"c1\\\",\\\"description\\\":\\\"Custom\\\"}]\", \"x\"]");
             host.Run(200);
-            Assert.Contains("\"subname\":\"Only\"", Last(host, "RenderMenu"));
-            Assert.Contains("Custom", Last(host, "RenderMenu"));
+            Assert.Contains("\"subname\":\"Only\"", host.Last("RenderMenu"));
+            Assert.Contains("Custom", host.Last("RenderMenu"));
             host.Input("event TelleRen-Hunting:OpenCustomMenuEvent [\"[]\", \"nobody\"]");
             host.Run(50);
             Assert.True(host.Printed("Dynamic Custom menu needs a parent?"));
@@ -116,14 +115,14 @@ namespace TelleRen.Tests
             using var host = Started();
             host.Input("/TelleRen-Hunting:OpenMenu");
             host.Input("nui TelleRen-Hunting ToggleFocus {}");
-            Assert.Contains("\"visible\":false", Last(host, "togglefocus"));
+            Assert.Contains("\"visible\":false", host.Last("togglefocus"));
             Assert.False(host.Engine.NuiFocus);
             host.Input("nui TelleRen-Hunting ToggleShowFocus {}");
-            Assert.Contains("\"visible\":true", Last(host, "toggleshowfocus"));
+            Assert.Contains("\"visible\":true", host.Last("toggleshowfocus"));
             Assert.True(host.Engine.NuiFocus);
             host.Input("press 19");
             host.Frame();
-            Assert.Contains("\"visible\":false", Last(host, "togglefocus"));
+            Assert.Contains("\"visible\":false", host.Last("togglefocus"));
             Assert.False(host.Engine.NuiFocus);
         }
 
@@ -134,9 +133,9 @@ namespace TelleRen.Tests
             host.Input("event TelleRen-Hunting:OtherMenuOpen []");
             host.Input("press 19");
             host.Frame();
-            Assert.Contains("\"visible\":false", Last(host, "toggleshowfocus"));
+            Assert.Contains("\"visible\":false", host.Last("toggleshowfocus"));
             host.Input("nui TelleRen-Hunting MenuOtherClosed {}");
-            Assert.Contains("\"visible\":false", Last(host, "\"action\":\"ShowVisible\""));
+            Assert.Contains("\"visible\":false", host.Last("\"action\":\"ShowVisible\""));
             Assert.False(host.Engine.NuiFocus);
             host.Output.Clear();
             host.Input("press 19");
