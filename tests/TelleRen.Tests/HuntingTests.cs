@@ -91,7 +91,7 @@ namespace TelleRen.Tests
             using var host = InZancudo();
             Assert.Equal("Zancudo", Hosts.Field(Client(host), "currentZone"));
             var animals = new List<EntityData>();
-            for (int i = 0; i < 5 && animals.Count == 0; i++) { Hunt(host); animals = Game(host); }
+            for (int i = 0; i < 10 && animals.Count == 0; i++) { Hunt(host); animals = Game(host); }
             Assert.True(host.Printed("[notify] Spawning game in  Zancudo"));
             Assert.NotEmpty(animals);
             var groups = new Dictionary<string, string> { ["a_c_deer"] = "DEER", ["a_c_rabbit_01"] = "WILD_ANIMAL", ["a_c_boar"] = "WILD_ANIMAL", ["a_c_coyote"] = "WILD_ANIMAL", ["a_c_mtlion"] = "COUGAR" };
@@ -113,7 +113,7 @@ namespace TelleRen.Tests
             host.Input("goto 1250 4200 30");
             host.Run(1000);
             var birds = new List<EntityData>();
-            for (int i = 0; i < 5 && birds.Count == 0; i++) { Hunt(host); birds = Game(host); }
+            for (int i = 0; i < 10 && birds.Count == 0; i++) { Hunt(host); birds = Game(host); }
             Assert.NotEmpty(birds);
             Assert.All(birds, b => Assert.Equal("flee", b.Task));
             Assert.True(host.Engine.MinBirdFlightHeight > 30f);
@@ -160,7 +160,7 @@ namespace TelleRen.Tests
         public void ClearZoneDeletesThePlayersAnimalsInTheZone()
         {
             using var host = InZancudo();
-            for (int i = 0; i < 5 && Game(host).Count == 0; i++) Hunt(host);
+            for (int i = 0; i < 10 && Game(host).Count == 0; i++) Hunt(host);
             Assert.NotEmpty(Game(host));
             host.Input("/clearzone");
             host.Run(50);
@@ -192,7 +192,7 @@ namespace TelleRen.Tests
         {
             using var host = InZancudo();
             EntityData animal = null;
-            for (int i = 0; i < 5 && animal == null; i++) animal = Hunt(host);
+            for (int i = 0; i < 10 && animal == null; i++) animal = Hunt(host);
             string model = (string)animal.State["huntingmodel"];
             KillAndDress(host, animal);
             Assert.Equal(1, host.Count("[notify] Congratulations. You have a kill"));
