@@ -139,7 +139,7 @@ namespace FXServer
                 case "spawn":
                     int kind = parts[1] == "ped" ? 1 : parts[1] == "vehicle" ? 2 : 3;
                     uint model = unchecked((uint)Engine.Hash(parts[2]));
-                    int h = Engine.CreateEntity(kind, model, new Vector3(f(3), f(4), f(5)), parts.Length > 6 ? f(6) : 0, parts[2].StartsWith("a_c_") ? 28 : 4);
+                    int h = Engine.CreateEntity(kind, model, new Vector3(f(3), f(4), f(5)), parts.Length > 6 ? f(6) : 0, kind != 1 ? 0 : parts[2].StartsWith("a_c_") ? 28 : 4);
                     Print($"[host] spawned {parts[1]} {parts[2]} handle {h} netid {Engine.Get(h).NetId}");
                     break;
                 case "entities":
