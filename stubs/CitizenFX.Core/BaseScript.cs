@@ -16,7 +16,6 @@ namespace CitizenFX.Core
     public static class Debug
     {
         public static void WriteLine(string text) => Engine.Current?.Log(text);
-        public static void WriteLine(object o) => WriteLine(o?.ToString());
     }
 
     public class EventHandlerEntry
@@ -81,9 +80,9 @@ namespace CitizenFX.Core
         public static void TriggerClientEvent(string eventName, params object[] args) => Engine.Current.TriggerClient(eventName, null, args);
     }
 
+    /// <summary>Game control ids; the scripts cast the ids they read from their settings.</summary>
     public enum Control
     {
-        Context = 51, Pickup = 38, Sprint = 21, CharacterWheel = 19, Attack = 24, Aim = 25
     }
 }
 
@@ -103,9 +102,8 @@ namespace CitizenFX.Core.Native
 
 namespace CitizenFX.Core.UI
 {
-    /// <summary>The game screen: what is drawn this frame lands on the engine's draw list.</summary>
+    /// <summary>The game screen (the scripts import it; what they draw goes through the natives).</summary>
     public static class Screen
     {
-        public static void ShowNotification(string message) => Engine.Current.Print("[notify] " + message);
     }
 }
