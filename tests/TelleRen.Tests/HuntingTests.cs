@@ -65,6 +65,7 @@ namespace TelleRen.Tests
         {
             using var host = Started();
             Assert.True(host.Printed($"[{Res}] Started"));
+            Assert.True(host.Printed("TelleRen-Hunting Loaded with 7 animal models."));
             var blips = host.Engine.Blips;
             var zancudo = blips.Single(b => b.Name != null && b.Name.EndsWith(" Zone Zancudo"));
             Assert.Equal(new Vector3(-1500, 4550, 30), zancudo.Position);

@@ -124,6 +124,12 @@ namespace TelleRen.Tests
             host.Frame();
             Assert.Contains("\"visible\":false", host.Last("togglefocus"));
             Assert.False(host.Engine.NuiFocus);
+            host.Input("nui TelleRen-Hunting ItemClick {\"itemId\":\"more\"}");
+            host.Output.Clear();
+            host.Input("press 19");
+            host.Frame();
+            Assert.Equal(1, host.Count("\"action\":\"togglefocus\""));
+            Assert.False(host.Engine.NuiFocus);
         }
 
         [Fact]
@@ -131,8 +137,10 @@ namespace TelleRen.Tests
         {
             using var host = Started();
             host.Input("event TelleRen-Hunting:OtherMenuOpen []");
+            host.Input("event TelleRen-Hunting:OtherMenuOpen []");
             host.Input("press 19");
             host.Frame();
+            Assert.Equal(1, host.Count("toggleshowfocus"));
             Assert.Contains("\"visible\":false", host.Last("toggleshowfocus"));
             host.Input("nui TelleRen-Hunting MenuOtherClosed {}");
             Assert.Contains("\"visible\":false", host.Last("\"action\":\"ShowVisible\""));

@@ -385,6 +385,7 @@ namespace QuabeDex
                     }
                 }
 
+                Tick -= MenuOpenTick;
                 Tick += MenuOpenTick;
             }
         }
@@ -397,6 +398,7 @@ namespace QuabeDex
             isOther = true;
             isOpen = true;
             focused = true;
+            Tick -= MenuOpenTick;
             Tick += MenuOpenTick;
         }
 

@@ -236,7 +236,7 @@ namespace RenveVio.Client
         {
             try
             {
-                LoadAnimals();
+                await LoadAnimals();
                 if (config.GetStringValue("themes", "main", "default") == "default")
                 {
                     EventHandlers["gameEventTriggered"] += new Action<string, object>(OnGameEventTriggered);
@@ -426,9 +426,9 @@ namespace RenveVio.Client
             SetRelationshipBetweenGroups(2, (uint)GetHashKey("DOMESTIC_ANIMAL"), (uint)GetPedRelationshipGroupHash(PlayerPedId()));
 
 
-            var AnimalList = AllAnimals.Split(',');
+            var AnimalList = AllAnimals.Split(',', StringSplitOptions.RemoveEmptyEntries);
             List<string> uniqueAnimals = AnimalList.Distinct().ToList();
-            AnimalHashLookup = new List<HashLookup>();
+            List<HashLookup> loaded = new List<HashLookup>();
             foreach (string animal in uniqueAnimals)
             {
                 await utils.LoadModel(animal);
@@ -436,10 +436,11 @@ namespace RenveVio.Client
                 h.name = animal;
                 h.hash = (uint)GetHashKey(animal);
                 h.data = config.GetStringValue("AnimalData", animal, "");
-                AnimalHashLookup.Add(h);
+                loaded.Add(h);
                 if (config.GetBoolValue("settings", "debug", false))
                     Debug.WriteLine($"hashtable: {h.name} {h.hash}");
             }
+            AnimalHashLookup = loaded;
         }
         private async void OnGameEventTriggered(string eventName, object eventData)
         {
