@@ -226,10 +226,9 @@ namespace TelleRen.Utilities
 
             public string PadNumber(double total)
             {
-                // The split uses the current culture's ToString. Under a comma-decimal culture
-                // there is no '.', so the result gets ".00" appended to the whole text. For
-                // example, 5.5 gives "5.50", 5 gives "5.00", and 5.123 keeps all three digits.
-                string d = total.ToString();
+                // The number is written with a '.' whatever the machine's culture. For example,
+                // 5.5 gives "5.50", 5 gives "5.00", and 5.123 keeps all three digits.
+                string d = total.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 string[] cents = d.Split('.');
                 string mycents = cents.Length > 1 ? cents[1] : null;
                 if (mycents != null)

@@ -175,8 +175,9 @@ namespace CitizenFX.Core.Native
         }
 
         // ---------------------------------------------------------------- peds, players, objects, vehicles
+        // hash 0 (an empty name) is no model: nothing is created
         public static int CreatePed(int pedType, uint modelHash, float x, float y, float z, float heading, bool isNetwork, bool bScriptHostPed) =>
-            E.CreateEntity(1, modelHash, new Vector3(x, y, z), heading, pedType);
+            modelHash == 0 ? 0 : E.CreateEntity(1, modelHash, new Vector3(x, y, z), heading, pedType);
         public static int CreateObject(int modelHash, float x, float y, float z, bool isNetwork, bool netMissionEntity, bool dynamic) =>
             E.CreateEntity(3, unchecked((uint)modelHash), new Vector3(x, y, z), 0);
         public static int PlayerPedId() => E.LocalPlayer.Ped;
@@ -228,17 +229,18 @@ namespace CitizenFX.Core.Native
         }
         public static int GetScriptTaskStatus(int ped, uint taskHash) => 7;
 
-        // ---------------------------------------------------------------- streaming and ground (load at once)
+        // ---------------------------------------------------------------- streaming (assets load at once) and ground (collision from the next frame)
         public static void RequestModel(uint model) { if (E.StreamingWorks) E.LoadedModels.Add(model); }
         public static bool HasModelLoaded(uint model) => E.LoadedModels.Contains(model);
         public static void RequestAnimDict(string animDict) { if (E.StreamingWorks) E.LoadedAssets.Add("anim:" + animDict); }
         public static bool HasAnimDictLoaded(string animDict) => E.LoadedAssets.Contains("anim:" + animDict);
         public static void RequestNamedPtfxAsset(string fxName) { if (E.StreamingWorks) E.LoadedAssets.Add("ptfx:" + fxName); }
         public static bool HasNamedPtfxAssetLoaded(string fxName) => E.LoadedAssets.Contains("ptfx:" + fxName);
-        public static void RequestAdditionalCollisionAtCoord(float x, float y, float z) { }
+        static (int, int) Cell(float x, float y) => ((int)Math.Floor(x / 100), (int)Math.Floor(y / 100));
+        public static void RequestAdditionalCollisionAtCoord(float x, float y, float z) => E.CollisionRequested.Add(Cell(x, y));
         public static bool GetGroundZFor_3dCoord(float x, float y, float z, ref float groundZ, bool ignoreWater)
         {
-            if (z < E.GroundZ) { groundZ = 0; return false; }
+            if (z < E.GroundZ || !E.Collision.Contains(Cell(x, y))) { groundZ = 0; return false; }
             groundZ = E.GroundZ;
             return true;
         }

@@ -82,6 +82,8 @@ namespace CitizenFX.Core
         public readonly Dictionary<uint, int> VehicleClasses = new Dictionary<uint, int>();
         public readonly HashSet<uint> LoadedModels = new HashSet<uint>();
         public readonly HashSet<string> LoadedAssets = new HashSet<string>();
+        /// <summary>Collision streams in 100 m cells: a requested cell is loaded from the next frame on.</summary>
+        public readonly HashSet<(int, int)> Collision = new HashSet<(int, int)>(), CollisionRequested = new HashSet<(int, int)>();
         public readonly HashSet<int> DisabledControls = new HashSet<int>();
         /// <summary>What the last frame drew (3D text, help text, lines, polys).</summary>
         public List<string> DrawList { get; private set; } = new List<string>();
@@ -165,6 +167,7 @@ namespace CitizenFX.Core
             using (Enter())
             {
                 Time += FrameMs;
+                Collision.UnionWith(CollisionRequested); CollisionRequested.Clear();
                 JustPressed = nextPressed; Held = nextHeld;
                 nextPressed = new HashSet<int>(); nextHeld = new HashSet<int>();
                 DrawList = new List<string>();

@@ -96,6 +96,13 @@ namespace TelleRen.Tests
             host.Run(6000);
             Assert.Empty(Animals(host));
             Assert.Empty(Tracked(host));
+
+            // a clear for an entity that is no zone animal of the sender deletes nothing
+            host.Input("spawn vehicle adder -590 5515 30");
+            var car = host.Engine.Entities[host.Engine.Entities.Keys.Max()];
+            using (host.Engine.Enter()) host.Engine.TriggerServer($"{Res}:ClearUncontrolled", new object[] { car.NetId });
+            host.Run(100);
+            Assert.True(host.Engine.Entities.ContainsKey(car.Handle));
         }
 
         [Fact]
@@ -137,13 +144,20 @@ namespace TelleRen.Tests
         }
 
         [Fact]
-        public void UnknownZonesAndAGroundHeightThatNeverComesSpawnNothing()
+        public void UnknownZonesAGroundHeightThatNeverComesAndAFailedCreationSpawnNothing()
         {
             using var host = Hosts.Behind();
             host.Run(3500);
             using (host.Engine.Enter()) host.Engine.TriggerServer($"{Res}:EnterZone", new object[] { "nowhere" });
             host.Run(1000);
             Assert.Empty(Animals(host));
+
+            // a group naming no model: creation fails, each spawn gives up and spawning ends
+            Setting(Server(host), "[animalgroups]city-air", ",");
+            using (host.Engine.Enter()) host.Engine.TriggerServer($"{Res}:EnterZone", new object[] { "vespucci-beach" });
+            host.Run(8000);
+            Assert.Empty(Animals(host));
+            Assert.False((bool)Hosts.Field(Server(host), "SpawningActive"));
 
             host.Engine.Resources[Res].ClientStarted = false;
             using (host.Engine.Enter()) host.Engine.TriggerServer($"{Res}:EnterZone", new object[] { "vespucci-beach" });

@@ -76,14 +76,20 @@ namespace TelleRen.Tests
         }
 
         [Fact]
-        public void MerchantsStandAtTheShacks()
+        public void MerchantsStandAtTheShacksWhateverTheMachinesCulture()
         {
-            using var host = Started();
-            var merchants = host.Engine.Entities.Values.Where(e => e.State.ContainsKey("fishmerch")).ToList();
-            Assert.Equal(2, merchants.Count);
-            Assert.Contains(merchants, m => m.Position == new Vector3(-1450, 4650, 30) && m.Heading == 120f);
-            Assert.All(merchants, m => { Assert.True(m.Invincible); Assert.StartsWith("scenario ", m.Task); });
-            Assert.Equal(2, host.Engine.Blips.Count(b => b.Name == "Fishing/Hunting Merchant"));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using var host = Started();
+                var merchants = host.Engine.Entities.Values.Where(e => e.State.ContainsKey("fishmerch")).ToList();
+                Assert.Equal(2, merchants.Count);
+                Assert.Contains(merchants, m => m.Position == new Vector3(-1450, 4650, 30) && m.Heading == 120f);
+                Assert.All(merchants, m => { Assert.True(m.Invincible); Assert.StartsWith("scenario ", m.Task); });
+                Assert.Equal(2, host.Engine.Blips.Count(b => b.Name == "Fishing/Hunting Merchant"));
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]
@@ -105,6 +111,17 @@ namespace TelleRen.Tests
                 Assert.Equal("go_straight", a.Task);
                 Assert.Equal(unchecked((uint)Engine.Hash(groups[(string)a.State["huntingmodel"]])), a.RelationshipGroup);
             }
+
+            // a zone whose groups list no animals: the spawn loop gives up instead of sampling forever
+            var settings = (Dictionary<string, string>)Hosts.Field(Hosts.Field(Client(host), "config"), "dict");
+            settings.Remove("[zonegroups]zancudo");
+            settings["[settings]sqmperanimal"] = "1000";
+            settings["[settings]debug"] = "true";
+            host.Input("/starthunting");
+            host.Run(3000);
+            host.Output.Clear();
+            host.Run(1000);
+            Assert.False(host.Printed("groups index"));
         }
 
         [Fact]
@@ -117,6 +134,7 @@ namespace TelleRen.Tests
             for (int i = 0; i < 10 && birds.Count == 0; i++) { Hunt(host); birds = Game(host); }
             Assert.NotEmpty(birds);
             Assert.All(birds, b => Assert.Equal("flee", b.Task));
+            Assert.All(birds, b => Assert.Equal(30f, b.Position.Z));
             Assert.True(host.Engine.MinBirdFlightHeight > 30f);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using CitizenFX.Core;
@@ -55,6 +56,20 @@ namespace TelleRen.Tests
             Assert.False(ini.GetBoolValue("s", "b", false));
             Assert.Equal("fb", ini.GetStringValue("s", "missing", "fb"));
             Assert.Equal("fb", Ini(null).GetStringValue("s", "n", "fb"));
+        }
+
+        [Fact]
+        public void DecimalsReadTheSameUnderACommaDecimalCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var ini = Ini("[themes]\nshackscale = 0.85\nfactor = 2.5\n");
+                Assert.Equal(0.85f, ini.GetFloatValue("themes", "shackscale", 1f));
+                Assert.Equal(2.5, ini.GetDoubleValue("themes", "factor", 1.0));
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]

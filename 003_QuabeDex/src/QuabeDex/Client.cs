@@ -594,7 +594,7 @@ namespace QuabeDex
             catch (Exception error)
             {
                 Debug.WriteLine(error.Message + error.StackTrace);
-                menuItems = null;
+                menuItems = new List<MenuItem>();
             }
         }
 
@@ -619,7 +619,7 @@ namespace QuabeDex
             catch (Exception error)
             {
                 Debug.WriteLine(error.Message + error.StackTrace);
-                menuItems = null;
+                menuItems = new List<MenuItem>();
             }
         }
     }

@@ -2,6 +2,7 @@ using CitizenFX.Core;
 using CitizenFX.Core.Native;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace Config.Reader
@@ -113,9 +114,8 @@ namespace Config.Reader
             if (dict.ContainsKey("[" + section + "]" + key))
             {
                 double val;
-                // TryParse uses the current culture, so the decimal separator depends on the
-                // machine running the client.
-                if (double.TryParse(dict["[" + section + "]" + key], out val))
+                // Read with a '.' decimal point whatever the culture of the machine running it.
+                if (double.TryParse(dict["[" + section + "]" + key], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val))
                 {
                     return val;
                 }
@@ -135,7 +135,7 @@ namespace Config.Reader
             if (dict.ContainsKey("[" + section + "]" + key))
             {
                 float val;
-                if (float.TryParse(dict["[" + section + "]" + key], out val))
+                if (float.TryParse(dict["[" + section + "]" + key], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val))
                 {
                     return val;
                 }

@@ -292,9 +292,11 @@ namespace RenteRen.Client
                             }
 
                             // Body stays for 20 seconds before deletion; another client may take
-                            // control meanwhile, which is why control is requested before the
-                            // wait.
+                            // control meanwhile, so control is requested again before deleting.
                             await Delay(20000);
+                            NetworkRequestControlOfEntity(entityHandle);
+                            timeout = GetGameTimer();
+                            while (!NetworkHasControlOfEntity(entityHandle) && GetGameTimer() < (timeout + 1500)) await Delay(0);
                             DeleteEntity(ref entityHandle);
                         }
                         else
@@ -318,18 +320,19 @@ namespace RenteRen.Client
             }
         }
 
-        void GetGroundZ(CitizenFX.Core.Vector3 coords)
+        async void GetGroundZ(CitizenFX.Core.Vector3 coords)
         {
             int j;
             float z = 0f;
-            // Collision is requested and the probe repeated six times (0 to 5) in one frame, so
-            // the last result is what gets sent.
+            // Collision is requested and the probe tried up to six times (0 to 5), 100 ms apart
+            // so the collision can load, until ground is found.
             for (j = 0; j <= 5; j++)
             {
                 RequestAdditionalCollisionAtCoord(coords.X, coords.Y, coords.Z);
                 // Probes from 500 units above the given point so ground below it is found; z stays
                 // 0 if no ground is found.
-                GetGroundZFor_3dCoord(coords.X, coords.Y, (coords.Z + 500), ref z, false);
+                if (GetGroundZFor_3dCoord(coords.X, coords.Y, (coords.Z + 500), ref z, false)) break;
+                await Delay(100);
             }
 
             TriggerServerEvent("TelleRen-AnimalKingdom:Server.GetGroundZ", z);

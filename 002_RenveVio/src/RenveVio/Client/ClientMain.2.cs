@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
 using static TelleRen.Utilities.Client;
@@ -54,7 +55,7 @@ namespace RenveVio.Client
                         // Bounds arrive as at least four comma-separated numbers. A shorter or
                         // non-numeric string throws here and ends in the catch below.
                         string[] dCXYZ = bXYZ.ToString().Split(',');
-                        var d = GetDistanceToBoundingBox(Game.PlayerPed.Position, float.Parse(dCXYZ[0]), float.Parse(dCXYZ[1]), float.Parse(dCXYZ[2]), float.Parse(dCXYZ[3]));
+                        var d = GetDistanceToBoundingBox(Game.PlayerPed.Position, float.Parse(dCXYZ[0], CultureInfo.InvariantCulture), float.Parse(dCXYZ[1], CultureInfo.InvariantCulture), float.Parse(dCXYZ[2], CultureInfo.InvariantCulture), float.Parse(dCXYZ[3], CultureInfo.InvariantCulture));
                         if (config.GetBoolValue("settings", "debug", false))
                             Debug.WriteLine($"distance to zone: {d}");
                         // Players outside the zone may still spawn game if they are within 200 of

@@ -1,6 +1,7 @@
 using CitizenFX.Core;
 using CitizenFX.Core.UI;
 using System;
+using System.Globalization;
 using static TelleRen.Utilities.Client;
 using static CitizenFX.Core.Native.API;
 using System.Linq;
@@ -31,8 +32,8 @@ namespace RenveVio.Client
                     // in that order to the bounding-box sampler.
                     dynamic g = z.ToString().Split(',');
                     Vector3 point = GetRandomPointInBoundingBox(
-                                    float.Parse(g[0]), float.Parse(g[1]), float.Parse(g[2]), float.Parse(g[3]));
-                    float groundZ = GetGroundZ(point);
+                                    float.Parse(g[0], CultureInfo.InvariantCulture), float.Parse(g[1], CultureInfo.InvariantCulture), float.Parse(g[2], CultureInfo.InvariantCulture), float.Parse(g[3], CultureInfo.InvariantCulture));
+                    float groundZ = await GetGroundZ(point);
                     // Keeps X and Y but puts the point on the ground height found there.
                     var spawnpoint = new Vector3(point.X, point.Y, groundZ);
 
@@ -75,6 +76,11 @@ namespace RenveVio.Client
                             // without animals cost an extra attempt.
                             count += 1;
 
+                        }
+                        else if (ag.All(group => String.IsNullOrEmpty(config.GetStringValue("AnimalGroups", group, ""))))
+                        {
+                            // none of the zone's groups lists an animal, so no attempt can count
+                            break;
                         }
                         #endregion
                         #endregion

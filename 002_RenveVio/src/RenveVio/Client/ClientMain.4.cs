@@ -57,7 +57,7 @@ namespace RenveVio.Client
                             // in the background until the ped no longer exists, so setup continues
                             // straight away. The box's X,Y serve as the min corner and Z,W as the
                             // max corner.
-                            AnimalWander(veh, new Vector3((float)wdbox.X, (float)wdbox.Y, 0f), new Vector3((float)wdbox.Z, (float)wdbox.W, 0f), 0f);
+                            AnimalWander(veh, new Vector3((float)wdbox.X, (float)wdbox.Y, 0f), new Vector3((float)wdbox.Z, (float)wdbox.W, 0f), thispos.Z);
                         }
 
                         za.animalNetId = animalNetId;
@@ -128,8 +128,8 @@ namespace RenveVio.Client
                 float y = (float)(min.Y + (rand.NextDouble() * (max.Y - min.Y)));
                 float heading = (float)(rand.NextDouble() * 360);
                 float groundZ = z;
-                // Probes for ground starting 10 units above z. If no ground is found, the target
-                // keeps the given z.
+                // Probes for ground starting 10 units above z (the animal's height). If no ground
+                // is found, the target keeps the given z.
                 if (!GetGroundZFor_3dCoord(x, y, z + 10f, ref groundZ, false)) groundZ = z;
                 // Clears the previous walk first so the new target replaces it instead of queuing
                 // behind it.
@@ -183,8 +183,12 @@ namespace RenveVio.Client
                             {
                                 await Delay(0);
                             }
-                            // Leaves the carcass in place for 20 seconds before deleting it.
+                            // Leaves the carcass in place for 20 seconds, then asks for control
+                            // again (another client may have taken it) before deleting it.
                             await Delay(20000);
+                            NetworkRequestControlOfEntity(veh);
+                            timer = API.GetGameTimer();
+                            while (!API.NetworkHasControlOfEntity(veh) && API.GetGameTimer() < timer + 1500) await Delay(0);
                             API.DeleteEntity(ref veh);
                         }
                         else

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading.Tasks;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
 using Newtonsoft.Json;
@@ -16,9 +18,8 @@ namespace RenveVio.Client
             {
                 String[] str = data.ToString().Split(',');
                 // Expects four comma-separated floats from the export, e.g. "10,20,110,220" gives
-                // (10,20,110,220); float.Parse uses the current culture, so decimal separators
-                // must match it.
-                return new Vector4(float.Parse(str[0]), float.Parse(str[1]), float.Parse(str[2]), float.Parse(str[3]));
+                // (10,20,110,220); GetZoneBounds writes them with '.' decimals in any culture.
+                return new Vector4(float.Parse(str[0], CultureInfo.InvariantCulture), float.Parse(str[1], CultureInfo.InvariantCulture), float.Parse(str[2], CultureInfo.InvariantCulture), float.Parse(str[3], CultureInfo.InvariantCulture));
             }
             // An empty export result yields all zeros, which callers cannot tell apart from a real
             // box at the origin.
@@ -36,10 +37,10 @@ namespace RenveVio.Client
         }
 
         /// <summary>
-        /// Retries until the native reports a non-zero height; gives up after the sixth zero
-        /// reading and returns 0.
+        /// Retries, 100 ms apart so the collision can load, until the native reports a non-zero
+        /// height; gives up after the sixth zero reading and returns 0.
         /// </summary>
-        private float GetGroundZ(Vector3 coords)
+        private async Task<float> GetGroundZ(Vector3 coords)
         {
             int Int;
             float Float;
@@ -58,6 +59,7 @@ namespace RenveVio.Client
                     {
                         break;
                     }
+                    await Delay(100);
                 }
                 else
                 {
@@ -86,9 +88,9 @@ namespace RenveVio.Client
                     }
                 }
                 // An absent or empty file leaves jsondata empty, which deserializes to null, so
-                // the count below throws and the catch runs.
+                // no zones are kept.
                 var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Zone>>(jsondata);
-                zones = parsed;
+                zones = parsed ?? new List<Zone>();
                 Debug.WriteLine($"Zones loaded: {zones.Count}");
             }
             catch (Exception ex)

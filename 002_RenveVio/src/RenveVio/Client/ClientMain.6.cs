@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
@@ -32,10 +33,10 @@ namespace RenveVio.Client
                     {
                         ','
                     });
-                    float cx = float.Parse(dynamic2[0]);
-                    float cy = float.Parse(dynamic2[1]);
-                    float cz = float.Parse(dynamic2[2]);
-                    float num2 = float.Parse(dynamic2[3]);
+                    float cx = float.Parse(dynamic2[0], CultureInfo.InvariantCulture);
+                    float cy = float.Parse(dynamic2[1], CultureInfo.InvariantCulture);
+                    float cz = float.Parse(dynamic2[2], CultureInfo.InvariantCulture);
+                    float num2 = float.Parse(dynamic2[3], CultureInfo.InvariantCulture);
                     // This result is overwritten below; only the clamped X/Y distance is compared.
                     float num3 = GetDistanceToBoundingBox(Game.PlayerPed.Position, cx, cy, cz, num2);
                     // Clamps the player into [cx, cz] on X and [cy, num2] on Y; inside the

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using CitizenFX.Core;
@@ -112,7 +113,7 @@ namespace RenveVio.Client
         {
             Zone z = zones.Find(zo => zo.name == zonename);
             if (z == null || z.points == null || z.points.Count == 0) return "";
-            return $"{z.points.Min(p => p.X)},{z.points.Min(p => p.Y)},{z.points.Max(p => p.X)},{z.points.Max(p => p.Y)}";
+            return FormattableString.Invariant($"{z.points.Min(p => p.X)},{z.points.Min(p => p.Y)},{z.points.Max(p => p.X)},{z.points.Max(p => p.Y)}");
         }
 
         //inside the zone's polygon (even-odd rule) and within its minZ..maxZ
@@ -188,12 +189,11 @@ namespace RenveVio.Client
 
                     try
                     {
-                        // float.Parse uses the current culture, so the decimal separator in
-                        // settings has to match it.
-                        x = float.Parse(parts[0]);
-                        y = float.Parse(parts[1]);
-                        z = float.Parse(parts[2]);
-                        w = float.Parse(parts[3]);
+                        // Read with a '.' decimal point whatever the machine's culture.
+                        x = float.Parse(parts[0], CultureInfo.InvariantCulture);
+                        y = float.Parse(parts[1], CultureInfo.InvariantCulture);
+                        z = float.Parse(parts[2], CultureInfo.InvariantCulture);
+                        w = float.Parse(parts[3], CultureInfo.InvariantCulture);
                         // The shack is only added once all four fields parse, so a bad entry never
                         // adds a partial position.
                         shacks.Add(new Vector4(x, y, z, w));

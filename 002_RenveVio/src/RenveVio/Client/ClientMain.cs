@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using CitizenFX.Core;
@@ -87,7 +88,7 @@ namespace RenveVio.Client
 
         private async Task ZoneLoop()
         {
-            string currentType = "";
+            currentType = "";
             bool killwatcher = false;
             while (true)
             {
@@ -99,7 +100,7 @@ namespace RenveVio.Client
                 foreach (Zone z in zones)
                 {
                     float x = Vdist(z.blipX, z.blipY, 0, PosX, PosY, 0);
-                    if (x < Convert.ToSingle(config.GetStringValue("settings", "rendertype", "300.0")) || z.type == "fishing")
+                    if (x < Convert.ToSingle(config.GetStringValue("settings", "rendertype", "300.0"), CultureInfo.InvariantCulture) || z.type == "fishing")
                     {
                         currentType = z.type;
                         break;
@@ -119,7 +120,7 @@ namespace RenveVio.Client
                         foreach (Zone z in zones)
                         {
                             float x = Vdist(z.blipX, z.blipY, 0, PosX, PosY, 0);
-                            if (x < Convert.ToSingle(config.GetStringValue("settings", "rendertype", "300.0")) || z.type == "fishing")
+                            if (x < Convert.ToSingle(config.GetStringValue("settings", "rendertype", "300.0"), CultureInfo.InvariantCulture) || z.type == "fishing")
                             {
                                 currentType = z.type;
                                 break;
@@ -140,7 +141,7 @@ namespace RenveVio.Client
                                 {
                                     killwatcher = true;
                                 }
-                                if (z.type == "safe-fishing" && x < Convert.ToSingle(config.GetStringValue("settings", "fishingsafearea", "60.0")))
+                                if (z.type == "safe-fishing" && x < Convert.ToSingle(config.GetStringValue("settings", "fishingsafearea", "60.0"), CultureInfo.InvariantCulture))
                                 {
                                     currentType = "fishing";
                                     DisablePlayerFiring(PlayerId(), true);
@@ -152,18 +153,18 @@ namespace RenveVio.Client
                                     DisablePlayerVehicleRewards(PlayerId());
                                     break;
                                 }
-                                else if (z.type == "unsafe-fishing" && x < Convert.ToSingle(config.GetStringValue("settings", "fishingareasize", "60.0")))
+                                else if (z.type == "unsafe-fishing" && x < Convert.ToSingle(config.GetStringValue("settings", "fishingareasize", "60.0"), CultureInfo.InvariantCulture))
                                 {
                                     currentType = "fishing";
                                     break;
                                 }
-                                else if (z.type == "air" && x < Convert.ToSingle(config.GetStringValue("settings", "airhuntareasize", "120.0")))
+                                else if (z.type == "air" && x < Convert.ToSingle(config.GetStringValue("settings", "airhuntareasize", "120.0"), CultureInfo.InvariantCulture))
                                 {
                                     currentType = "air";
                                     flightHeight = z.airHeight;
                                     break;
                                 }
-                                else if (z.type == "hunting" && x < Convert.ToSingle(config.GetStringValue("settings", "rendertype", "300.0")))
+                                else if (z.type == "hunting" && x < Convert.ToSingle(config.GetStringValue("settings", "rendertype", "300.0"), CultureInfo.InvariantCulture))
                                 {
                                     currentType = "hunting";
                                     break;
@@ -179,7 +180,7 @@ namespace RenveVio.Client
                             {
                                 ClearZone();
                             }
-                            await utils.ShowProximityHint("Press ~b~" + config.GetStringValue("settings", "HuntKey", "Y") + " ~w~After you identify your target.", config.GetBoolValue("settings", "ProximityHint", false), 1);
+                            await utils.ShowProximityHint("Press ~b~" + config.GetStringValue("settings", "HuntShortName", "Y") + " ~w~After you identify your target.", config.GetBoolValue("settings", "ProximityHint", false), 1);
                             if (Game.IsControlJustPressed(0, (Control)config.GetIntValue("settings", "HuntModifier", 21)) == false && Game.IsControlJustPressed(0, (Control)config.GetIntValue("settings", "HuntKey", 246)) && IsUsingKeyboard(0))
                             {
                                 if (currentType == "hunting")
@@ -216,7 +217,7 @@ namespace RenveVio.Client
                         foreach (Zone z in zones)
                         {
                             float x = Vdist(z.blipX, z.blipY, 0, PosX, PosY, 0);
-                            if (x < Convert.ToSingle(config.GetStringValue("settings", "rendertype", "300.0")) || z.type == "fishing")
+                            if (x < Convert.ToSingle(config.GetStringValue("settings", "rendertype", "300.0"), CultureInfo.InvariantCulture) || z.type == "fishing")
                             {
                                 currentType = z.type;
                                 break;
@@ -577,15 +578,15 @@ namespace RenveVio.Client
             if (config.GetBoolValue("settings", "debug", false))
                 Debug.WriteLine($"kill hash: {model} {GetHashKey(model)}");
             HashLookup ahl = AnimalHashLookup.Find(ah => ah.name == model);
-            if (ahl != null)
+            if (ahl != null && ahl.data != "")
             {
                 string ad = ahl.data;
                 var adata = ad.Split(',');
                 ka.model = ahl.name;
                 ka.displayname = adata[4];
                 ka.zonename = currentZone;
-                ka.weight = (float)Math.Round(GetRandomFloatInRange(float.Parse(adata[0]), float.Parse(adata[1])), 2);
-                ka.pricePerPound = GetRandomFloatInRange(float.Parse(adata[2]), float.Parse(adata[3]));
+                ka.weight = (float)Math.Round(GetRandomFloatInRange(float.Parse(adata[0], CultureInfo.InvariantCulture), float.Parse(adata[1], CultureInfo.InvariantCulture)), 2);
+                ka.pricePerPound = GetRandomFloatInRange(float.Parse(adata[2], CultureInfo.InvariantCulture), float.Parse(adata[3], CultureInfo.InvariantCulture));
                 ka.type = "hunting";
             }
             else
@@ -595,8 +596,8 @@ namespace RenveVio.Client
                 ka.model = "Unknown";
                 ka.displayname = adata[4];
                 ka.zonename = currentZone ;
-                ka.weight = (float)Math.Round(GetRandomFloatInRange(float.Parse(adata[0]), float.Parse(adata[1])), 2);
-                ka.pricePerPound = GetRandomFloatInRange(float.Parse(adata[2]), float.Parse(adata[3]));
+                ka.weight = (float)Math.Round(GetRandomFloatInRange(float.Parse(adata[0], CultureInfo.InvariantCulture), float.Parse(adata[1], CultureInfo.InvariantCulture)), 2);
+                ka.pricePerPound = GetRandomFloatInRange(float.Parse(adata[2], CultureInfo.InvariantCulture), float.Parse(adata[3], CultureInfo.InvariantCulture));
                 ka.type = "hunting";
             }
             killedAnimals.Add(ka);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
@@ -79,7 +80,7 @@ namespace Config.Reader
             key = key.ToLower();
             if (dict.ContainsKey("[" + section + "]" + key))
             {
-                if (Double.TryParse(dict["[" + section + "]" + key], out double res)) { return res; }
+                if (Double.TryParse(dict["[" + section + "]" + key], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double res)) { return res; }
                 else { return fallBack; }
             }
             else return fallBack;
@@ -91,7 +92,7 @@ namespace Config.Reader
             key = key.ToLower();
             if (dict.ContainsKey("[" + section + "]" + key))
             {
-                if (float.TryParse(dict["[" + section + "]" + key], out float res)) {  return res; }
+                if (float.TryParse(dict["[" + section + "]" + key], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float res)) {  return res; }
                 else { return fallBack; }
             }
             else return fallBack;

@@ -103,7 +103,7 @@ namespace RenteRen.Server
 
                 List<AnimalZone> _zones = JsonConvert.DeserializeObject<List<AnimalZone>>(fleinfo);
 
-                animalZones = _zones;
+                animalZones = _zones ?? new List<AnimalZone>();
                 if (config.GetBoolValue("settings", "debug", false))
                     Debug.WriteLine($"Loaded {animalZones.Count} Animal Zones");
             }
@@ -197,10 +197,11 @@ namespace RenteRen.Server
             }
         }
 
+        //only an animal that was spawned for the sender is removed and deleted
         private void ClearUncontrolled([FromSource] Player source, int animalNetId)
         {
-            zoneAnimals.RemoveAll(z => z.animalNetId == animalNetId);
-            DeleteEntity(NetworkGetEntityFromNetworkId(animalNetId));
+            if (zoneAnimals.RemoveAll(z => z.animalNetId == animalNetId && z.ownerId == int.Parse(source.Handle)) > 0)
+                DeleteEntity(NetworkGetEntityFromNetworkId(animalNetId));
         }
 
         //request a spawn location where it can spawn safely (not in water, etc)
@@ -264,10 +265,12 @@ namespace RenteRen.Server
 
                     //spawn the thing
                     int ped = CreatePed(30, (uint)GetHashKey(tospawn), coords.X, coords.Y, groundZ, r.Next(0, 360 ), true, false);
-                    while (!DoesEntityExist(ped))
+                    t = GetGameTimer();
+                    while (!DoesEntityExist(ped) && GetGameTimer() < t + 3000)
                     {
                         await Delay(25);
                     }
+                    if (!DoesEntityExist(ped)) continue;
 
                     await Delay(toSpawn * 100);
 
