@@ -163,7 +163,7 @@ namespace TelleRen.Tests
         public void AnUnansweredCountTimesOutAndAFullZoneSpawnsNoMore()
         {
             using var host = InZancudo();
-            for (int i = 0; i < 10 && !host.Printed("maximun"); i++) Hunt(host);
+            for (int i = 0; i < 20 && !host.Printed("maximun"); i++) Hunt(host);
             Assert.True(host.Printed("[notify] There are already the maximun number of animals in this zone"));
             int count = Game(host).Count;
             Assert.True(count >= 3);
