@@ -22,10 +22,10 @@ namespace RenveVio.Client
             {
                 if (NetworkDoesNetworkIdExist(animalNetId))
                 {
-                    int veh = NetworkGetEntityFromNetworkId(animalNetId);
-                    if (veh > 0)
+                    int entityHandle = NetworkGetEntityFromNetworkId(animalNetId);
+                    if (entityHandle > 0)
                     {
-                        Ped thisPed = new Ped(veh);
+                        Ped thisPed = new Ped(entityHandle);
 
                         ZoneAnimals za = new ZoneAnimals();
 
@@ -34,7 +34,7 @@ namespace RenveVio.Client
                         if (isbird)
                         {
                             if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine("task bird flee");
-                            Vector3 thispos = API.GetEntityCoords(veh, false);
+                            Vector3 thispos = API.GetEntityCoords(entityHandle, false);
                             // The global minimum bird flight height only ever rises, to 5 above
                             // any bird spawned higher than it. For example, with flightHeight at
                             // 30 a bird at Z 40 sets it to 45, and a later bird at Z 20 leaves it
@@ -44,20 +44,20 @@ namespace RenveVio.Client
                             if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine($"new flight height min: {flightHeight}");
                             // The bird flees from its own spawn point out to 100 units with no
                             // time limit (-1).
-                            API.TaskSmartFleeCoord(veh, thispos.X, thispos.Y, thispos.Z, 100f, -1, true, true);
+                            API.TaskSmartFleeCoord(entityHandle, thispos.X, thispos.Y, thispos.Z, 100f, -1, true, true);
                         }
                         else
                         {
                             if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine("task wander");
-                            dynamic wdbox = GetBoundingBox(thisPed.State.Get("huntingzone"));
+                            Vector4 wdbox = GetBoundingBox(thisPed.State.Get("huntingzone"));
                             Vector3 thispos = thisPed.Position;
-                            float thiswander = CalculateWanderRadius(thispos, (float)wdbox.X, (float)wdbox.Z, (float)wdbox.Y, (float)wdbox.W);
+                            float thiswander = CalculateWanderRadius(thispos, wdbox.X, wdbox.Z, wdbox.Y, wdbox.W);
                             if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine(string.Format("wander {0} {1}", wdbox, thiswander));
                             // The wander task is started without being awaited. It keeps running
                             // in the background until the ped no longer exists, so setup continues
                             // straight away. The box's X,Y serve as the min corner and Z,W as the
                             // max corner.
-                            AnimalWander(veh, new Vector3((float)wdbox.X, (float)wdbox.Y, 0f), new Vector3((float)wdbox.Z, (float)wdbox.W, 0f), thispos.Z);
+                            AnimalWander(entityHandle, new Vector3(wdbox.X, wdbox.Y, 0f), new Vector3(wdbox.Z, wdbox.W, 0f), thispos.Z);
                         }
 
                         za.animalNetId = animalNetId;
@@ -71,23 +71,23 @@ namespace RenveVio.Client
                         check = 2;
 
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine("set mission entity");
-                        SetEntityAsMissionEntity(veh, true, true);
+                        SetEntityAsMissionEntity(entityHandle, true, true);
 
                         check = 3;
 
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine("set default components");
-                        SetPedComponentVariation(veh, 0, 0, 0, 0);
+                        SetPedComponentVariation(entityHandle, 0, 0, 0, 0);
 
                         check = 4;
 
-                        if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine($"looking up hash {API.GetEntityModel(veh)}");
+                        if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine($"looking up hash {API.GetEntityModel(entityHandle)}");
                         // The stored hash is unsigned, so the signed value from GetHashKey is
                         // compared as uint; hashes above 2^31 match too.
                         HashLookup hL = AnimalHashLookup.Find(ah => ah.hash == (uint)GetHashKey(model));
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine($"spawned: {(hL != null ? hL.name : "hash not found")}");
                         // An unknown model looks up the key "none" in AnimalRelationships. Any
                         // missing key falls back to DOMESTIC_ANIMAL.
-                        API.SetPedRelationshipGroupHash(veh, (uint)GetHashKey(config.GetStringValue("AnimalRelationships", hL != null ? hL.name : "none", "DOMESTIC_ANIMAL")));
+                        API.SetPedRelationshipGroupHash(entityHandle, (uint)GetHashKey(config.GetStringValue("AnimalRelationships", hL != null ? hL.name : "none", "DOMESTIC_ANIMAL")));
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine($"set relationship: {config.GetStringValue("AnimalRelationships", hL != null ? hL.name : "none", "DOMESTIC_ANIMAL")}");
 
                         check = 5;
@@ -167,41 +167,41 @@ namespace RenveVio.Client
 
                 if (NetworkDoesNetworkIdExist(animalNetId))
                 {
-                    int veh = NetworkGetEntityFromNetworkId(animalNetId);
-                    if (veh > 0)
+                    int entityHandle = NetworkGetEntityFromNetworkId(animalNetId);
+                    if (entityHandle > 0)
                     {
                         if (config.GetBoolValue("settings", "forceDelete", false))
                         {
                             // Clears the mission-entity flag before requesting network control so
                             // the entity can be deleted.
-                            SetEntityAsMissionEntity(veh, false, false);
-                            NetworkRequestControlOfEntity(veh);
+                            SetEntityAsMissionEntity(entityHandle, false, false);
+                            NetworkRequestControlOfEntity(entityHandle);
                             int timer = API.GetGameTimer();
                             // Waits at most 1.5 seconds for control and then carries on whether or
                             // not control was granted.
-                            while (!API.NetworkHasControlOfEntity(veh) && API.GetGameTimer() < timer + 1500)
+                            while (!API.NetworkHasControlOfEntity(entityHandle) && API.GetGameTimer() < timer + 1500)
                             {
                                 await Delay(0);
                             }
                             // Leaves the carcass in place for 20 seconds, then asks for control
                             // again (another client may have taken it) before deleting it.
                             await Delay(20000);
-                            NetworkRequestControlOfEntity(veh);
+                            NetworkRequestControlOfEntity(entityHandle);
                             timer = API.GetGameTimer();
-                            while (!API.NetworkHasControlOfEntity(veh) && API.GetGameTimer() < timer + 1500) await Delay(0);
-                            API.DeleteEntity(ref veh);
+                            while (!API.NetworkHasControlOfEntity(entityHandle) && API.GetGameTimer() < timer + 1500) await Delay(0);
+                            API.DeleteEntity(ref entityHandle);
                         }
                         else
                         {
-                            NetworkRequestControlOfEntity(veh);
+                            NetworkRequestControlOfEntity(entityHandle);
                             int timer = API.GetGameTimer();
-                            while (!API.NetworkHasControlOfEntity(veh) && API.GetGameTimer() < timer + 1500)
+                            while (!API.NetworkHasControlOfEntity(entityHandle) && API.GetGameTimer() < timer + 1500)
                             {
                                 await Delay(0);
                             }
                             // Hands the entity back to the game to clean up rather than deleting
                             // it.
-                            SetEntityAsNoLongerNeeded(ref veh);
+                            SetEntityAsNoLongerNeeded(ref entityHandle);
                         }
                     }
                 }
@@ -242,11 +242,11 @@ namespace RenveVio.Client
             }
             await utils.LoadModel(model);
             int ped = CreatePed(0, (uint)GetHashKey(model), shackpos.X, shackpos.Y, shackpos.Z, heading, false, false);
-            int timer2 = API.GetGameTimer();
+            int timer = API.GetGameTimer();
             // Gives up waiting after 3 seconds and continues even if the ped never appeared.
             while (!API.DoesEntityExist(ped))
             {
-                if (API.GetGameTimer() > timer2 + 3000)
+                if (API.GetGameTimer() > timer + 3000)
                 {
                     Debug.WriteLine("ped creation timed out");
                     break;

@@ -17,9 +17,9 @@ namespace RenveVio.Client
         {
             if (config.GetBoolValue("settings", "debug", false))
                 Debug.WriteLine($"spawning {spawnTotal} animals");
-            dynamic z = Exports["TelleRen-Hunting"].GetZoneBounds(zone.name);
+            dynamic bounds = Exports["TelleRen-Hunting"].GetZoneBounds(zone.name);
             int count = 0;
-            if (z.ToString() != "")
+            if (bounds.ToString() != "")
             {
                 // The bound is re-evaluated on every pass, so the random offset of -6 to 6 is
                 // redrawn each time and the final total can differ from spawnTotal.
@@ -30,9 +30,9 @@ namespace RenveVio.Client
                     await Delay(0);
                     // The bounds string is expected to hold four comma-separated numbers, passed
                     // in that order to the bounding-box sampler.
-                    dynamic g = z.ToString().Split(',');
+                    dynamic parts = bounds.ToString().Split(',');
                     Vector3 point = GetRandomPointInBoundingBox(
-                                    float.Parse(g[0], CultureInfo.InvariantCulture), float.Parse(g[1], CultureInfo.InvariantCulture), float.Parse(g[2], CultureInfo.InvariantCulture), float.Parse(g[3], CultureInfo.InvariantCulture));
+                                    float.Parse(parts[0], CultureInfo.InvariantCulture), float.Parse(parts[1], CultureInfo.InvariantCulture), float.Parse(parts[2], CultureInfo.InvariantCulture), float.Parse(parts[3], CultureInfo.InvariantCulture));
                     float groundZ = await GetGroundZ(point);
                     // Keeps X and Y but puts the point on the ground height found there.
                     var spawnpoint = new Vector3(point.X, point.Y, groundZ);

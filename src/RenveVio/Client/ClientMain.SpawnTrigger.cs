@@ -47,15 +47,15 @@ namespace RenveVio.Client
                 else
                 {
                     check=3;
-                    dynamic bXYZ = Exports["TelleRen-Hunting"].GetZoneBounds(zone.name);
+                    dynamic bounds = Exports["TelleRen-Hunting"].GetZoneBounds(zone.name);
                     // An empty bounds string skips the distance check and leaves go false, so
                     // nothing spawns for that zone.
-                    if (bXYZ.ToString() != "")
+                    if (bounds.ToString() != "")
                     {
                         // Bounds arrive as at least four comma-separated numbers. A shorter or
                         // non-numeric string throws here and ends in the catch below.
-                        string[] dCXYZ = bXYZ.ToString().Split(',');
-                        var d = GetDistanceToBoundingBox(Game.PlayerPed.Position, float.Parse(dCXYZ[0], CultureInfo.InvariantCulture), float.Parse(dCXYZ[1], CultureInfo.InvariantCulture), float.Parse(dCXYZ[2], CultureInfo.InvariantCulture), float.Parse(dCXYZ[3], CultureInfo.InvariantCulture));
+                        string[] parts = bounds.ToString().Split(',');
+                        var d = GetDistanceToBoundingBox(Game.PlayerPed.Position, float.Parse(parts[0], CultureInfo.InvariantCulture), float.Parse(parts[1], CultureInfo.InvariantCulture), float.Parse(parts[2], CultureInfo.InvariantCulture), float.Parse(parts[3], CultureInfo.InvariantCulture));
                         if (config.GetBoolValue("settings", "debug", false))
                             Debug.WriteLine($"distance to zone: {d}");
                         // Players outside the zone may still spawn game if they are within 200 of

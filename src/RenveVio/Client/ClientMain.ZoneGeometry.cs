@@ -42,20 +42,20 @@ namespace RenveVio.Client
         /// </summary>
         private async Task<float> GetGroundZ(Vector3 coords)
         {
-            int Int;
-            float Float;
-            Int = 0;
-            Float = 0.0f;
+            int tries;
+            float groundZ;
+            tries = 0;
+            groundZ = 0.0f;
             do
             {
-                Int++;
+                tries++;
                 // Collision around the point may not be streamed yet, so it is requested before
                 // each probe.
                 API.RequestAdditionalCollisionAtCoord(coords.X,  coords.Y,  coords.Z);
-               API.GetGroundZFor_3dCoord(coords.X, coords.Y, (coords.Z + 500.0f), ref Float, false);
-                if (Float == 0.0f)
+               API.GetGroundZFor_3dCoord(coords.X, coords.Y, (coords.Z + 500.0f), ref groundZ, false);
+                if (groundZ == 0.0f)
                 {
-                    if (Int > 5)
+                    if (tries > 5)
                     {
                         break;
                     }
@@ -68,7 +68,7 @@ namespace RenveVio.Client
 
             }
             while (true);
-            return Float;
+            return groundZ;
         }
         
         private void LoadZones()

@@ -247,9 +247,9 @@ namespace RenveVio.Client
                 {
                     AddTextEntry("GEC_HUNTSHACK", config.GetStringValue("locales", "HuntingShack", "Hunting Shack"));
                     int blip = AddBlipForCoord(sp.X, sp.Y, sp.Z);
-                    SetBlipSprite(blip, Convert.ToInt32(config.GetIntValue("themes", "shacksprite", 141)));
+                    SetBlipSprite(blip, config.GetIntValue("themes", "shacksprite", 141));
                     SetBlipDisplay(blip, 4);
-                    SetBlipColour(blip, Convert.ToInt32(config.GetIntValue("themes", "shackcolor", 2)));
+                    SetBlipColour(blip, config.GetIntValue("themes", "shackcolor", 2));
                     SetBlipAsShortRange(blip, true);
                     SetBlipScale(blip, config.GetFloatValue("themes", "shackscale", 0.85f));
                     SetBlipFlashesAlternate(blip, true);
