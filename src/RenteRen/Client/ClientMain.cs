@@ -15,7 +15,7 @@ namespace RenteRen.Client
 {
     public class ClientMain : BaseScript
     {
-        private TelleRen.Utilities.Client.CommonFunctions utils = new CommonFunctions();
+        private CommonFunctions utils = new CommonFunctions();
         private Config.Reader.iniconfig config = new Config.Reader.iniconfig("TelleRen-AnimalKingdom", "settings.ini");
 
         public class HashLookup
@@ -37,7 +37,7 @@ namespace RenteRen.Client
         public class AnimalZone
         {
             public string zoneId { get; set; }
-            public CitizenFX.Core.Vector3 coords { get; set; }
+            public Vector3 coords { get; set; }
             public float radius { get; set; }
         }
 
@@ -55,7 +55,7 @@ namespace RenteRen.Client
             Tick += OnPlayerSpawned;
 
             //ground z values for points are computed on request using the method below
-            EventHandlers["TelleRen-AnimalKingdom:Client.GetGroundZ"] += new Action<CitizenFX.Core.Vector3>(GetGroundZ);
+            EventHandlers["TelleRen-AnimalKingdom:Client.GetGroundZ"] += new Action<Vector3>(GetGroundZ);
             EventHandlers["TelleRen-AnimalKingdom:Client.AnimalSpawned"] += new Action<int, bool>(AnimalSpawned);
 
             EventHandlers["TelleRen-AnimalKingdom:Client.Dead"] += new Action<int>(Dead);
@@ -179,7 +179,7 @@ namespace RenteRen.Client
 
         void AnimalSpawned(int animalNetId, bool isbird)//takes an animal spawned by the server and tasks it using a few natives
         {
-            int k = 0;
+            int check = 0;
             // A player in an aircraft or more than 10 units above ground does not task the animal;
             // the server is told to drop it instead.
             if (IsPedInFlyingVehicle(Game.PlayerPed.Handle)  || GetEntityHeightAboveGround(Game.PlayerPed.Handle) > 10f)
@@ -197,37 +197,37 @@ namespace RenteRen.Client
 
                     if (entityHandle > 0)
                     {
-                        // k records how far tasking got, so the catch block knows whether the
+                        // check records how far tasking got, so the catch block knows whether the
                         // entity was ever resolved.
-                        k = 1;
+                        check = 1;
                         //try to task it
                         if (isbird)
                         {
                             if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine("task bird flee");
-                            CitizenFX.Core.Vector3 Compos = GetEntityCoords(entityHandle, false);
+                            Vector3 position = GetEntityCoords(entityHandle, false);
                             // The minimum only ever rises and is kept for the session; e.g. a bird
                             // at Z 40 with the minimum at 30 raises it to 45.
-                            if (Compos.Z > flightHeight) flightHeight = Compos.Z + 5f;//5 is arbitrary, but is needed to clear peds as they are being spawned
+                            if (position.Z > flightHeight) flightHeight = position.Z + 5f;//5 is arbitrary, but is needed to clear peds as they are being spawned
                             SetGlobalMinBirdFlightHeight(flightHeight);
                             if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine($"new flight height min: {flightHeight}");
                             // Flees from its own position, so it moves off in any direction rather
                             // than away from a given threat.
-                            TaskSmartFleeCoord(entityHandle, Compos.X, Compos.Y, Compos.Z, 100, -1, true, true);
+                            TaskSmartFleeCoord(entityHandle, position.X, position.Y, position.Z, 100, -1, true, true);
                         }
                         else
                         {
                             if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine("task wander");
                             TaskWanderStandard(entityHandle, 10.0f, 10);
                         }
-                        k = 2;
+                        check = 2;
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine("set mission entity");
                         // Mission entity keeps the game from removing the animal on its own while
                         // it is tasked.
                         SetEntityAsMissionEntity(entityHandle, true, true);
-                        k = 3;
+                        check = 3;
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine("set default components");
                         SetPedComponentVariation(entityHandle, 0, 0, 0, 0);
-                        k = 4;
+                        check = 4;
 
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine($"looking up hash {GetEntityModel(entityHandle)}");
                         // Finds the config name of this model; it is null if the model is not in
@@ -240,7 +240,7 @@ namespace RenteRen.Client
                         SetPedRelationshipGroupHash(entityHandle, (uint)GetHashKey(config.GetStringValue("AnimalRelationships", (foundanimal != null ? foundanimal.name : "none"), "DOMESTIC_ANIMAL")));
 
                         if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine("set relationship: " + config.GetStringValue("AnimalRelationships", (foundanimal != null ? foundanimal.name : "none"), "DOMESTIC_ANIMAL"));
-                        k = 5;
+                        check = 5;
                     }
                     else
                     {
@@ -254,11 +254,11 @@ namespace RenteRen.Client
             }
             catch (Exception ex)
             {
-                if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine(ex.Message + ex.StackTrace + " check: " + k);
+                if (config.GetBoolValue("settings", "debug", false)) Debug.WriteLine(ex.Message + ex.StackTrace + " check: " + check);
 
-                //k = 0 entity handle not found, so the network id is probably incorrect somehow
-                //k = 1 to 5 entity handle is found, but something went wrong further along
-                if (k < 1)
+                //check = 0 entity handle not found, so the network id is probably incorrect somehow
+                //check = 1 to 5 entity handle is found, but something went wrong further along
+                if (check < 1)
                 {
                     //this event clears animals from a server side list of animals spawned
                     TriggerServerEvent("TelleRen-AnimalKingdom:ClearUncontrolled", animalNetId);
@@ -320,7 +320,7 @@ namespace RenteRen.Client
             }
         }
 
-        async void GetGroundZ(CitizenFX.Core.Vector3 coords)
+        async void GetGroundZ(Vector3 coords)
         {
             int j;
             float z = 0f;

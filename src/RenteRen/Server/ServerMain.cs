@@ -91,19 +91,19 @@ namespace RenteRen.Server
             try
             {
                 //Load file with all zone info in it
-                String fleinfo = "";
-                String rfle = LoadResourceFile("TelleRen-AnimalKingdom", "zones.json");
-                if (rfle != null && rfle != "")
+                String jsondata = "";
+                String load = LoadResourceFile("TelleRen-AnimalKingdom", "zones.json");
+                if (load != null && load != "")
                 {
-                    using (StringReader reader = new StringReader(rfle))
+                    using (StringReader reader = new StringReader(load))
                     {
-                        fleinfo = reader.ReadToEnd();
+                        jsondata = reader.ReadToEnd();
                     }
                 }
 
-                List<AnimalZone> _zones = JsonConvert.DeserializeObject<List<AnimalZone>>(fleinfo);
+                List<AnimalZone> zones = JsonConvert.DeserializeObject<List<AnimalZone>>(jsondata);
 
-                animalZones = _zones ?? new List<AnimalZone>();
+                animalZones = zones ?? new List<AnimalZone>();
                 if (config.GetBoolValue("settings", "debug", false))
                     Debug.WriteLine($"Loaded {animalZones.Count} Animal Zones");
             }
@@ -250,11 +250,11 @@ namespace RenteRen.Server
                     Debug.WriteLine($"groups index: {agi} group: {ag[agi]}");
 
                 bool isbird = false;
-                if(ag[agi].ToString().ToLower().Contains("air")) {
+                if(ag[agi].ToLower().Contains("air")) {
                     isbird = true;
                 }
 
-                string animalgroup = config.GetStringValue("AnimalGroups", ag[agi].ToString(), "");
+                string animalgroup = config.GetStringValue("AnimalGroups", ag[agi], "");
                 if (!String.IsNullOrEmpty(animalgroup))
                 {
                     string[] animals = animalgroup.Split(',');
@@ -294,9 +294,9 @@ namespace RenteRen.Server
             SpawningActive = false;
         }
 
-        private void GetGroundZ([FromSource] Player source, float GroundZ)
+        private void GetGroundZ([FromSource] Player source, float height)
         {
-            groundZ = GroundZ;
+            groundZ = height;
             GroundZReturned = true;
             if (config.GetBoolValue("settings", "debug", false))
                 Debug.WriteLine($"groundz returned: {groundZ}");
