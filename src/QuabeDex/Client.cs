@@ -242,12 +242,12 @@ namespace QuabeDex
         /// </summary>
         private async void CloseMenu()
         {
-            nuiMessage hideTom = new nuiMessage();
-            hideTom.action = "Visible";
-            hideTom.items = "";
-            hideTom.menuname = MenuName;
-            hideTom.visible = false;
-            SendNuiMessage(JsonConvert.SerializeObject(hideTom));
+            nuiMessage hideMenu = new nuiMessage();
+            hideMenu.action = "Visible";
+            hideMenu.items = "";
+            hideMenu.menuname = MenuName;
+            hideMenu.visible = false;
+            SendNuiMessage(JsonConvert.SerializeObject(hideMenu));
 
             isOpen = false;
 
@@ -260,12 +260,12 @@ namespace QuabeDex
         /// </summary>
         private async void CloseOtherMenu()
         {
-            nuiMessage hideTom = new nuiMessage();
-            hideTom.action = "ShowVisible";
-            hideTom.items = "";
-            hideTom.menuname = MenuName;
-            hideTom.visible = false;
-            SendNuiMessage(JsonConvert.SerializeObject(hideTom));
+            nuiMessage hideMenu = new nuiMessage();
+            hideMenu.action = "ShowVisible";
+            hideMenu.items = "";
+            hideMenu.menuname = MenuName;
+            hideMenu.visible = false;
+            SendNuiMessage(JsonConvert.SerializeObject(hideMenu));
 
             isOpen = false;
 
@@ -574,7 +574,7 @@ namespace QuabeDex
             try
             {
                 string MenuSettings = "";
-                string sf = Function.Call<string>(Hash.LOAD_RESOURCE_FILE, GetCurrentResourceName().ToString(), "menu.json");
+                string sf = Function.Call<string>(Hash.LOAD_RESOURCE_FILE, GetCurrentResourceName(), "menu.json");
                 if (sf != null && sf != "")
                 {
                     using (StringReader fileReader = new StringReader(sf))

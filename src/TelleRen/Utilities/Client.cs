@@ -127,11 +127,11 @@ namespace TelleRen.Utilities
             {
                 Ped p1 = new Ped(ped1);
                 Ped p2 = new Ped(ped2);
-                var Vector3_X = p2.Position.X - p1.Position.X;
-                var Vector3_Y = p2.Position.Y - p1.Position.Y;
+                var deltaX = p2.Position.X - p1.Position.X;
+                var deltaY = p2.Position.Y - p1.Position.Y;
                 // The heading points from p1 toward p2. Subtracting 180 can give a negative
                 // heading such as -90, which AchieveHeading receives as is.
-                var heading = GetHeadingFromVector_2d(Vector3_X, Vector3_Y);
+                var heading = GetHeadingFromVector_2d(deltaX, deltaY);
                 if (away) heading = heading - 180.0f;
                 // A timeout of -1 lets the turn task run without a time limit. The
                 // parameterless-away overload below passes 0 instead.
@@ -141,9 +141,9 @@ namespace TelleRen.Utilities
 
             public void EntityFaceEntity(Ped p1, Ped p2, bool away = false)
             {
-                var Vector3_X = p2.Position.X - p1.Position.X;
-                var Vector3_Y = p2.Position.Y - p1.Position.Y;
-                var heading = GetHeadingFromVector_2d(Vector3_X, Vector3_Y);
+                var deltaX = p2.Position.X - p1.Position.X;
+                var deltaY = p2.Position.Y - p1.Position.Y;
+                var heading = GetHeadingFromVector_2d(deltaX, deltaY);
                 if (away) heading = heading - 180.0f;
                 p1.Task.AchieveHeading(heading, -1);
                 return;
@@ -154,9 +154,9 @@ namespace TelleRen.Utilities
                 // The direction here runs from p2 to p1, which is the reverse of the other
                 // overloads. Note that this overload sets p2's heading directly rather than
                 // tasking p1.
-                var Vector3_X = p1.Position.X - p2.Position.X;
-                var Vector3_Y = p1.Position.Y - p2.Position.Y;
-                var heading = GetHeadingFromVector_2d(Vector3_X, Vector3_Y);
+                var deltaX = p1.Position.X - p2.Position.X;
+                var deltaY = p1.Position.Y - p2.Position.Y;
+                var heading = GetHeadingFromVector_2d(deltaX, deltaY);
                 // Both sides subtract currentheading, so this compares heading with heading + 180,
                 // which is always false for finite values. As written, p2 therefore always gets
                 // currentheading + 180.
@@ -173,9 +173,9 @@ namespace TelleRen.Utilities
             }
             public void EntityFaceEntity(Ped p1, Ped p2)
             {
-                var Vector3_X = p2.Position.X - p1.Position.X;
-                var Vector3_Y = p2.Position.Y - p1.Position.Y;
-                var heading = GetHeadingFromVector_2d(Vector3_X, Vector3_Y);
+                var deltaX = p2.Position.X - p1.Position.X;
+                var deltaY = p2.Position.Y - p1.Position.Y;
+                var heading = GetHeadingFromVector_2d(deltaX, deltaY);
                 p1.Task.AchieveHeading(heading, 0);
                 return;
             }
@@ -675,10 +675,10 @@ namespace TelleRen.Utilities
                 // The Z rotation is converted from degrees to radians. (-sin, cos) is the unit
                 // forward vector for that heading, so forwardCalc is the cosine of the angle
                 // between the heading and the direction of travel.
-                float x2 = (float)(3.14159265358979 * rotation.Z / 180.0); // z rotation
-                float num = (float)(-Math.Sin(x2));
-                float num2 = (float)Math.Cos(x2);
-                float forwardCalc = (num * velocity.X + num2 * velocity.Y) / forwardSpeed;
+                float headingRadians = (float)(3.14159265358979 * rotation.Z / 180.0); // z rotation
+                float forwardX = (float)(-Math.Sin(headingRadians));
+                float forwardY = (float)Math.Cos(headingRadians);
+                float forwardCalc = (forwardX * velocity.X + forwardY * velocity.Y) / forwardSpeed;
 
                 // If forwardCalc is below 0 the vehicle is moving mostly backwards. If it is above
                 // 0.966 the vehicle is nearly straight, and neither case counts as an angle.
@@ -688,7 +688,7 @@ namespace TelleRen.Utilities
                 // Acos gives radians, and 57.29578 converts radians to degrees, which is then
                 // halved. For example, forwardCalc 0.5 gives 60° of slip, stored as 30. The key is
                 // a float, so two equal angles would collide; only one entry is ever added.
-                data.Add((float)Math.Acos((double)forwardCalc) * 0.5f * 57.29578f, forwardSpeed);
+                data.Add((float)Math.Acos(forwardCalc) * 0.5f * 57.29578f, forwardSpeed);
                 return data;
             }
             public ForwardVelocity Fwv(int entity)
