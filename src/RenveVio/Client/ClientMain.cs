@@ -455,7 +455,7 @@ namespace RenveVio.Client
                         int entityhurt = (int)((dynamic)eventData)[0];
                         if (DoesEntityExist(entityhurt) && IsEntityAPed(entityhurt))
                         {
-                            if (GetPedType(entityhurt) == 28)
+                            if (GetPedType(entityhurt) == CommonFunctions.PedTypeAnimal)
                             {
                                 if (IsEntityDead(entityhurt) && ((dynamic)eventData)[5] == 1)
                                 {
@@ -494,7 +494,7 @@ namespace RenveVio.Client
             if (closestped > -1)
             {
                 Ped ped = new Ped(closestped);
-                if ((ped != null) && ped.Exists() && ped.IsDead && GetPedType(ped.Handle) == 28 && currentType != "fishing")
+                if ((ped != null) && ped.Exists() && ped.IsDead && GetPedType(ped.Handle) == CommonFunctions.PedTypeAnimal && currentType != "fishing")
                 {
                     utils.DrawText3D(ped.Position, "[~g~E~w~] " + config.GetStringValue("locales", "FieldDress", "Field Dress"), 0f);
                     if (IsControlJustPressed(0, 38) && IsUsingKeyboard(0))

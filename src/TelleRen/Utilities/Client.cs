@@ -54,7 +54,7 @@ namespace TelleRen.Utilities
 
         public class CommonFunctions
         {
-            private const int PedTypeAnimal = 28;
+            public const int PedTypeAnimal = 28;
 
             public async Task LoadAnim(string dictionary)
             {
