@@ -154,8 +154,8 @@ namespace RenteRen.Client
 
             // Relationship value 2 is set in both directions, since each group's attitude to the
             // other is stored separately.
-            SetRelationshipBetweenGroups(2, (uint)GetPedRelationshipGroupHash(Game.PlayerPed.Handle), (uint)GetHashKey("DOMESTIC_ANIMAL"));
-            SetRelationshipBetweenGroups(2, (uint)GetHashKey("DOMESTIC_ANIMAL"), (uint)GetPedRelationshipGroupHash(Game.PlayerPed.Handle));
+            SetRelationshipBetweenGroups(2, GetPedRelationshipGroupHash(Game.PlayerPed.Handle), (uint)GetHashKey("DOMESTIC_ANIMAL"));
+            SetRelationshipBetweenGroups(2, (uint)GetHashKey("DOMESTIC_ANIMAL"), GetPedRelationshipGroupHash(Game.PlayerPed.Handle));
 
             string[] AnimalList = AllAnimals.Split(',');
             // Duplicates across groups are dropped so each model is loaded and hashed once, e.g.

@@ -263,7 +263,7 @@ namespace RenveVio.Client
                         DateTime d = DateTime.UtcNow;
                         TimeSpan t = d.Subtract(new DateTime(1970, 1, 1));
                         int secondsSinceEpoch = (int)t.TotalSeconds;
-                        int daysSinceEpoch = (int)(secondsSinceEpoch / 86400);
+                        int daysSinceEpoch = secondsSinceEpoch / 86400;
                         if (daysSinceEpoch % 2 == 0)
                         {
                             AddTextEntry("GEC_HUNTINGAREA", config.GetStringValue("locales", "HuntingZone", "Hunting Zone") + " " + zone.name);
@@ -287,7 +287,7 @@ namespace RenveVio.Client
                         DateTime d = DateTime.UtcNow;
                         TimeSpan t = d.Subtract(new DateTime(1970, 1, 1));
                         int secondsSinceEpoch = (int)t.TotalSeconds;
-                        int daysSinceEpoch = (int)(secondsSinceEpoch / 86400);
+                        int daysSinceEpoch = secondsSinceEpoch / 86400;
                         if (daysSinceEpoch % 2 == 0)
                         {
                             BeginTextCommandSetBlipName("GEC_HUNTINGAREA");
@@ -381,8 +381,6 @@ namespace RenveVio.Client
         {
             try
             {
-                int Player_Handle = PlayerPedId();
-
                 Zone z = GetNearestZone();
                 if (z == null)
                 {
@@ -423,8 +421,8 @@ namespace RenveVio.Client
             AllAnimals += config.GetStringValue("AnimalGroups", "WILD-FRESHWATER-UNSAFE", "");
 
 
-            SetRelationshipBetweenGroups(2, (uint)GetPedRelationshipGroupHash(PlayerPedId()), (uint)GetHashKey("DOMESTIC_ANIMAL"));
-            SetRelationshipBetweenGroups(2, (uint)GetHashKey("DOMESTIC_ANIMAL"), (uint)GetPedRelationshipGroupHash(PlayerPedId()));
+            SetRelationshipBetweenGroups(2, GetPedRelationshipGroupHash(PlayerPedId()), (uint)GetHashKey("DOMESTIC_ANIMAL"));
+            SetRelationshipBetweenGroups(2, (uint)GetHashKey("DOMESTIC_ANIMAL"), GetPedRelationshipGroupHash(PlayerPedId()));
 
 
             var AnimalList = AllAnimals.Split(',', StringSplitOptions.RemoveEmptyEntries);
@@ -509,8 +507,6 @@ namespace RenveVio.Client
         {
             try
             {
-                int Player_Handle = PlayerPedId();
-
                 Zone z = GetNearestZone();
                 if (z == null)
                 {

@@ -414,8 +414,6 @@ namespace TelleRen.Utilities
                     {
                         if (x.Handle != Game.PlayerPed.Handle)
                         {
-                            var plyPos = Game.PlayerPed.Position;
-                            var target = x.Position;
                             var dstTo = Math.Floor(GetDistanceBetweenEntities(Game.PlayerPed, x));
                             if (dstTo < Distance && x.IsVisible && x != Game.PlayerPed)
                             {
@@ -642,8 +640,6 @@ namespace TelleRen.Utilities
                     // The ped must be in a vehicle, which mirrors GetClosestPlayer.
                     if (NetworkIsPlayerActive(p.Handle) && x.Handle != Game.PlayerPed.Handle && p.Character.CurrentVehicle != null)
                     {
-                        var plyPos = Game.PlayerPed.Position;
-                        var target = x.Position;
                         var dstTo = Math.Floor(GetDistanceBetweenEntities(Game.PlayerPed, x));
                         if (dstTo < Distance && x.IsVisible && x != Game.PlayerPed)
                         {
