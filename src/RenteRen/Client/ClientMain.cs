@@ -197,8 +197,8 @@ namespace RenteRen.Client
 
                     if (entityHandle > 0)
                     {
-                        // check records how far tasking got, so the catch block knows whether the
-                        // entity was ever resolved.
+                        // check records how far tasking got, so the catch block knows whether
+                        // the entity was ever resolved.
                         check = 1;
                         //try to task it
                         if (isbird)
